@@ -1,0 +1,5 @@
+using Lorrotia.Core.Story;
+
+namespace Lorrotia.Core.Views;
+
+public sealed record FeedLine(EntryKind Kind, string Text);

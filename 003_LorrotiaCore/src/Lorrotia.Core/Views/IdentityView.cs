@@ -1,0 +1,3 @@
+namespace Lorrotia.Core.Views;
+
+public sealed record IdentityView(string Name, string Subtitle);

@@ -1,0 +1,3 @@
+namespace Lorrotia.Core.Views;
+
+public sealed record ThreadView(string Id, string Title, string Status, string LatestNote);
