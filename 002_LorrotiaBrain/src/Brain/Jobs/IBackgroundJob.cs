@@ -18,8 +18,8 @@ public interface IBackgroundJob
     /// <summary>True when this job should run for the given context.</summary>
     bool IsDue(JobContext context);
 
-    /// <summary>Builds the prompt payload from <paramref name="context"/>.</summary>
-    JobPrompt Prepare(JobContext context);
+    /// <summary>Builds the prompt payload from <paramref name="context"/>; null when there is nothing to do.</summary>
+    JobPrompt? Prepare(JobContext context);
 
     /// <summary>Applies the model's reply to the game.</summary>
     string Apply(JobContext context, JobPrompt prompt, string reply);

@@ -18,6 +18,8 @@ public sealed class ChronicleJob : IBackgroundJob
     public string Label => Loc.Pick("Writing a chapter", "撰写故事章节");
     public BrainPhase Phase => BrainPhase.Chronicle;
 
+    public bool IsDue(JobContext c) => Pick(c) is not null;
+
     public JobPrompt? Prepare(JobContext c)
     {
         (int first, int last)? range = Pick(c);

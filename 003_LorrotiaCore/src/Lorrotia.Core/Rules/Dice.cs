@@ -1,5 +1,10 @@
 namespace Lorrotia.Core.Rules;
 
+/// <summary>
+/// Whether a check is rolled plainly, with advantage, or with disadvantage.
+/// </summary>
+public enum Edge { None, Advantage, Disadvantage }
+
 /// <summary>Injectable so the reference tests and seeded play sessions are deterministic.</summary>
 public interface IRandom
 {

@@ -19,12 +19,12 @@ public sealed class Chronicle
     }
 
     public static bool IsPage(EntryKind kind) => kind is EntryKind.Narration
-        or EntryKind.Combat or EntryKind.Prologue;
+        or EntryKind.Prologue;
 
     public (int first, int last)? PickFold(Journal journal, int foldAtChars, int keepChars)
     {
         var live = journal.From(FirstLiveSeq).ToList();
-        int pageChars = live.Where(e => IsPage(e.entry.Kind)).Sum(e => e.entry.Text.Length);
+        int pageChars = live.Where(e => IsPage(e.Entry.Kind)).Sum(e => e.Entry.Text.Length);
         if (pageChars < foldAtChars) return null;
 
         int kept = 0;

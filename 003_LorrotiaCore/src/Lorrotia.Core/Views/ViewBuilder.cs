@@ -39,7 +39,7 @@ public static class ViewBuilder
         List<ChapterView> chapters = c.Chapters.Select(ch => new ChapterView(
             ch.Number, Loc.ChapterNumeral(ch.Number), ch.Title, ch.Description, ch.Synopsis, When(ch.FromMinute, ch.ToMinute))).ToList();
         List<StoryLine> pages = [.. world.Journal.From(c.FirstLiveSeq).TakeLast(MaxLiveLines)
-            .Select(x => new StoryLine(x.seq, x.entry.Kind, x.entry.Text, x.entry.Image))];
+            .Select(x => new StoryLine(x.Seq, x.Entry.Kind, x.Entry.Text, x.Entry.Image))];
         string? image = world.Journal.Entries.Where(e => e.Kind is EntryKind.Narration).TakeLast(ImageLingerTurns).LastOrDefault(e => e.Image is not null)?.Image;
         return new StoryView(world.Name, world.Premise, world.Clock.DayLabel, chapters, pages, image);
     }

@@ -16,6 +16,13 @@ public enum Terrain
     Wall,
     Cliff,
     Abyss,
+    DeepWater,
+    ShallowWater,
+    Sand,
+    Grass,
+    Dirt,
+    Forest,
+    Rock,
 }
 
 /// <summary>The map the world stands on: a grid of terrain cells.</summary>
