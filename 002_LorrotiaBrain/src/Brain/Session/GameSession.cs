@@ -56,7 +56,7 @@ public sealed class GameSession : IDisposable
             _jobs = new Lorrotia.Brain.Jobs.JobScheduler(
                 world, pack, _gate, helper,
                 jobs ?? Lorrotia.Brain.Jobs.StandardJobs.Create(),
-                onApplied: OnJobApplied);
+                applied: OnJobApplied);
             _jobs.Changed += OnJobsChanged;
         }
         _view = ViewBuilder.Build(world, _actions, false, _jobs?.View);

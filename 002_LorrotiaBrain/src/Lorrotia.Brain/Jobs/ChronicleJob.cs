@@ -49,9 +49,9 @@ public sealed class ChronicleJob : IBackgroundJob
         foreach ((int seq, JournalEntry entry) in journal.From(range.Value.first)
                      .TakeWhile(e => e.Item1 <= range.Value.last))
         {
-            if (entry.Kind == EntryKind.NpcSpeech)
+            if (entry.Kind == EntryKind.Player)
                 prompt.AppendLine($"> {entry.Text}").AppendLine();
-            else if (entry.Kind is EntryKind.PlayerAction or EntryKind.Narration)
+            else if (entry.Kind is EntryKind.Prologue or EntryKind.Narration)
                 prompt.AppendLine(entry.Text).AppendLine();
         }
         prompt.AppendLine(zh ? "# 待重述书页（结束）" : "# PAGES TO RETELL (end)").AppendLine();

@@ -23,7 +23,7 @@ public sealed class GenesisJob : IBackgroundJob
     /// <summary>Due until completed, once the player has acted at least once.</summary>
     public bool IsDue(JobContext c) => (c.World.Spine.NeedsGenesis
         || (!c.World.Spine.Initialized && c.World.Spine.CentralCrisis.Length == 0))
-        && c.World.Journal.Entries.Any(e => e.Kind == EntryKind.PlayerAction);
+        && c.World.Journal.Entries.Any(e => e.Kind == EntryKind.Player);
 
     public JobPrompt? Prepare(JobContext c)
     {
@@ -31,7 +31,7 @@ public sealed class GenesisJob : IBackgroundJob
         WorldState world = c.World;
 
         StringBuilder sb = new();
-        sb.AppendLine(c.Context.Build(world, includeRules: true));
+        sb.AppendLine(c.Context.Build(world, includeSecrets: true));
         if (!string.IsNullOrWhiteSpace(world.Backdrop))
             sb.AppendLine(zh ? "# 开篇序幕\n" + world.Backdrop.Trim() + "\n" : "# OPENING BACKDROP\n" + world.Backdrop.Trim() + "\n");
         // Structure of famous opening chapters: hook DNA, clues that pay off, and foreshadowed

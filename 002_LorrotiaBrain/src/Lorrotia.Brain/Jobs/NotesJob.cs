@@ -27,7 +27,7 @@ public sealed class NotesJob : IBackgroundJob
 
     // A page to turn once there is something on it.
     public bool IsDue(JobContext c) =>
-        c.World.Journal.From(c.Memory.LastSeq + 1).Any(x => x.Entry.Kind == EntryKind.Scene);
+        c.World.Journal.From(c.Memory.LastSeq + 1).Any(x => x.Entry.Kind == EntryKind.Narration);
 
     public JobPrompt? Prepare(JobContext c)
     {
@@ -35,11 +35,11 @@ public sealed class NotesJob : IBackgroundJob
         WorldState world = c.World;
 
         var fresh = world.Journal.From(c.Memory.LastSeq + 1)
-            .Where(x => x.Entry.Kind is EntryKind.Scene or EntryKind.Player
-                                     or EntryKind.Event)
+            .Where(x => x.Entry.Kind is EntryKind.Narration or EntryKind.Player
+                                     or EntryKind.Change)
             .ToList();
 
-        if (!fresh.Any(x => x.Entry.Kind == EntryKind.Scene)) return null;
+        if (!fresh.Any(x => x.Entry.Kind == EntryKind.Narration)) return null;
 
         var player = world.Player;
         var here = world.LocationOf(player);
@@ -65,7 +65,7 @@ public sealed class NotesJob : IBackgroundJob
             turn.AppendLine(entry.Kind switch
             {
                 EntryKind.Player => "> " + entry.Text,
-                EntryKind.Event => $"({entry.Text})",
+                EntryKind.Change => $"({entry.Text})",
                 _ => entry.Text,
             }).AppendLine();
         }

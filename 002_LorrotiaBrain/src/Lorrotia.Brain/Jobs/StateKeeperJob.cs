@@ -26,13 +26,13 @@ public sealed class StateKeeperJob : IBackgroundJob
     public BrainPhase Phase => BrainPhase.StateKeeper;
 
     public bool IsDue(JobContext c) => c.World.Journal.From(c.Memory.LastSeq + 1)
-        .Any(x => x.Entry.Kind == EntryKind.Prose);
+        .Any(x => x.Entry.Kind == EntryKind.Narration);
 
     public JobPrompt? Prepare(JobContext c)
     {
         var world = c.World;
         var fresh = world.Journal.From(c.Memory.LastSeq + 1).ToList();
-        if (!fresh.Any(x => x.Entry.Kind == EntryKind.Prose)) return null;
+        if (!fresh.Any(x => x.Entry.Kind == EntryKind.Narration)) return null;
 
         var player = world.Player;
         var place = world.LocationOf(player);
@@ -217,13 +217,13 @@ public sealed class StateKeeperJob : IBackgroundJob
         var changes = new System.Collections.Generic.List<string>();
         foreach (var (_, e) in fresh)
         {
-            if (e.Kind == EntryKind.System) changes.Add(e.Text);
-            else if (e.Kind is EntryKind.Prose or EntryKind.Action or EntryKind.Check)
+            if (e.Kind == EntryKind.Change) changes.Add(e.Text);
+            else if (e.Kind is EntryKind.Narration or EntryKind.Player or EntryKind.Roll)
             {
                 var tag = e.Kind switch
                 {
-                    EntryKind.Action => "> ",
-                    EntryKind.Check => chinese ? "[检定] " : "[roll] ",
+                    EntryKind.Player => "> ",
+                    EntryKind.Roll => chinese ? "[检定] " : "[roll] ",
                     _ => ""
                 };
                 turn.AppendLine($"{tag}{e.Text}").AppendLine();

@@ -45,14 +45,14 @@ public sealed class WorldPulseJob : IBackgroundJob
         var world = c.World;
         long elapsed = world.Clock.TotalMinutes - c.Memory.LastMinute;
         var sb = new StringBuilder()
-            .AppendLine(c.Context.Build(world, includeSheet: true))
+            .AppendLine(c.Context.Build(world, includeSecrets: true))
             .AppendLine(cn
                 ? $"# 流逝时间\n距离上次世界推移又过去了约 {elapsed} 分钟游戏时间。\n"
                 : $"# ELAPSED\nAbout {elapsed} minutes of game time since the world last moved.\n");
 
         // What the player (and prose) actually did since the last pulse — bounded, dossier-style.
         var acts = world.Journal.From(c.Memory.LastSeq + 1)
-            .Where(x => x.Entry.Kind is EntryKind.Player or EntryKind.Dm).ToList();
+            .Where(x => x.Entry.Kind is EntryKind.Player or EntryKind.Change).ToList();
         if (acts.Count > 0)
         {
             sb.AppendLine(cn
@@ -73,8 +73,8 @@ public sealed class WorldPulseJob : IBackgroundJob
 
         sb.AppendLine(c.Pack.Prompt("jobs/world-pulse"));
 
-        return new JobPrompt(sb.ToString(), SystemPromptHint: null,
-            Seq: world.Journal.LastSeq, Minute: world.Clock.TotalMinutes);
+        return new JobPrompt(sb.ToString(), State: null,
+            CoveredThroughSeq: world.Journal.LastSeq, CoveredMinute: world.Clock.TotalMinutes);
     }
 
     public string Apply(JobContext c, JobPrompt prompt, string reply)

@@ -18,10 +18,10 @@ public static class WorldLocalizer
     /// <summary>Swap known starter-pack and placeholder text in the current world into <paramref name="target"/>.</summary>
     public static void ApplyPackSwap(WorldState world, WorldPack pack, GameLanguage target)
     {
-        var from = target == GameLanguage.ZhCn ? GameLanguage.EnUs : GameLanguage.ZhCn;
+        var from = target == GameLanguage.SimplifiedChinese ? GameLanguage.English : GameLanguage.SimplifiedChinese;
         SwapCustomPlaceholders(world, target);
         SwapKnownSystemEntries(world, target);
-        if (pack.HasLocalizedWorld(GameLanguage.ZhCn))
+        if (pack.HasLocalizedWorld(GameLanguage.SimplifiedChinese))
         {
             var fromWorld = pack.LoadStartWorld(from);
             var toWorld = pack.LoadStartWorld(target);
@@ -117,7 +117,7 @@ public static class WorldLocalizer
 
     private static string? TryTranslateKnownLine(string key, string text, GameLanguage target)
     {
-        if (target == GameLanguage.ZhCn)
+        if (target == GameLanguage.SimplifiedChinese)
         {
             return text switch
             {
@@ -168,7 +168,7 @@ public static class WorldLocalizer
 
     private static string? TryTranslateOfflineProse(string text, GameLanguage target)
     {
-        if (target == GameLanguage.ZhCn)
+        if (target == GameLanguage.SimplifiedChinese)
         {
             if (text.Contains("(Offline storyteller:", StringComparison.Ordinal))
                 return """
@@ -372,7 +372,7 @@ public static class WorldLocalizer
         if (string.IsNullOrWhiteSpace(text)) return false;
         return target switch
         {
-            GameLanguage.ZhCn => Loc.HasLatinWords(text) && !Loc.HasCjk(text),
+            GameLanguage.SimplifiedChinese => Loc.HasLatinWords(text) && !Loc.HasCjk(text),
             _ => Loc.HasCjk(text),
         };
     }
@@ -396,7 +396,7 @@ public static class WorldLocalizer
         for (var i = 0; i < world.Journal.Entries.Count; i++)
         {
             var entry = world.Journal.Entries[i];
-            if (entry.Kind == EntryKind.Location && Matches(entry.Text, from.Backdrop))
+            if (entry.Kind == EntryKind.Prologue && Matches(entry.Text, from.Backdrop))
                 world.Journal.Entries[i] = entry with { Text = to.Backdrop.Trim() };
         }
 
@@ -505,7 +505,7 @@ public static class WorldLocalizer
 
     private static void SwapCustomPlaceholders(WorldState world, GameLanguage target)
     {
-        var toZh = target == GameLanguage.ZhCn;
+        var toZh = target == GameLanguage.SimplifiedChinese;
         world.Name = SwapPair(world.Name, "Uncharted Realm", "未知之境", toZh);
         if (world.Locations.TryGetValue("opening_scene", out var loc))
         {
@@ -528,11 +528,11 @@ public static class WorldLocalizer
 
     private static void SwapKnownSystemEntries(WorldState world, GameLanguage target)
     {
-        var toZh = target == GameLanguage.ZhCn;
+        var toZh = target == GameLanguage.SimplifiedChinese;
         for (var i = 0; i < world.Journal.Entries.Count; i++)
         {
             var entry = world.Journal.Entries[i];
-            if (entry.Kind != EntryKind.Error) continue;
+            if (entry.Kind != EntryKind.Warning) continue;
             var swapped = SwapPair(entry.Text, "The storyteller lost the thread. Try that again.", "叙事者一时断了思绪，请再试一次。", toZh);
             if (swapped != entry.Text)
                 world.Journal.Entries[i] = entry with { Text = swapped };
@@ -541,7 +541,7 @@ public static class WorldLocalizer
 
     private static void SwapProficienciesAndConditions(WorldState world, GameLanguage target)
     {
-        var toZh = target == GameLanguage.ZhCn;
+        var toZh = target == GameLanguage.SimplifiedChinese;
         foreach (var character in world.Characters.Values)
         {
             for (var i = 0; i < character.Proficiencies.Count; i++)

@@ -55,7 +55,7 @@ public sealed class ContentLibrary
     /// </summary>
     public string? CorePromptPath(string name, GameLanguage? language = null)
     {
-        if ((language ?? Loc.Current) == GameLanguage.ChineseTraditional)
+        if ((language ?? Loc.Current) == GameLanguage.SimplifiedChinese)
         {
             var zh = Path.Combine(CoreDir, "zh", "prompts", name + ".md");
             if (File.Exists(zh)) return zh;
@@ -71,7 +71,7 @@ public sealed class ContentLibrary
     /// </summary>
     public IEnumerable<string> CoreToneFiles(GameLanguage? language = null)
     {
-        if ((language ?? Loc.Current) == GameLanguage.ChineseTraditional)
+        if ((language ?? Loc.Current) == GameLanguage.SimplifiedChinese)
         {
             var zh = Path.Combine(CoreDir, "zh", "tone");
             if (Directory.Exists(zh) && Directory.GetFiles(zh, "*.md").Order().ToArray() is { Length: > 0 } zhFiles)

@@ -142,8 +142,8 @@ public sealed class ReferenceCompendium
             || ContainsAny(a, "attack", "fight", "strike", "blade", "sword", "knife", "dodge", "flee", "heal", "rest", "sleep",
                 "攻", "打", "砍", "刺", "劈", "刀", "剑", "枪", "闪", "逃", "治", "包扎", "疗", "歇", "睡"))
             Add("combat-conditions-stakes");
-        if (HasAny(skills, "survival", "nature", "perception", "求生", "自然", "察觉") || LowVital(world.Player, VitalKind.Hunger, 0.3f)
-            || LowVital(world.Player, VitalKind.Thirst, 0.3f)
+        if (HasAny(skills, "survival", "nature", "perception", "求生", "自然", "察觉") || LowVital(world.Player, VitalKind.Food, 0.3f)
+            || LowVital(world.Player, VitalKind.Water, 0.3f)
             || ContainsAny(a, "travel", "walk", "road", "forest", "swim", "climb", "storm", "weather", "camp", "sail", "forage", "drink", "eat",
                 "走", "赶路", "前往", "森林", "游水", "爬", "攀", "暴风", "扎营", "航", "觅食", "喝", "饮", "吃"))
             Add("exploration-travel-hazards");

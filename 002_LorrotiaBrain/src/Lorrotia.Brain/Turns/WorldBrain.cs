@@ -47,7 +47,7 @@ public sealed class WorldBrain
     {
         bool zh = Loc.IsChinese;
         var sb = new global::System.Text.StringBuilder()
-            .AppendLine(_context.Build(world, compact: true))
+            .AppendLine(_context.Build(world, includeSecrets: true))
             .AppendLine(zh ? "# 玩家行动\n" + action.Text + "\n" : "# PLAYER ACTION\n" + action.Text + "\n");
         string refIndex = pack.Content.Reference.FormatIndexForPrompt();
         if (refIndex.Length > 0) sb.AppendLine(refIndex).AppendLine();  // detail the player's line may bear on
@@ -71,7 +71,7 @@ public sealed class WorldBrain
     {
         // The prose turn receives the brain's intent, the game's roll results, and current world state.
         bool zh = Loc.IsChinese;
-        var sb = new global::System.Text.StringBuilder().AppendLine(_context.Build(world, compact: true));
+        var sb = new global::System.Text.StringBuilder().AppendLine(_context.Build(world, includeSecrets: true));
         AppendArt(sb);
         if (action.Source == ActionSource.Opening)
         {
@@ -94,9 +94,9 @@ public sealed class WorldBrain
         var relevant = pack.Content.Reference.SelectChapters(
             world,
             isOpening: action.Source == ActionSource.Opening,
-            playerText: action.Text,
-            intentRefs: intent.Refs,
-            intentChecks: intent.Checks,
+            actionText: action.Text,
+            requestedRefs: intent.Refs,
+            checks: intent.Checks,
             rolls: rolls,
             2);
         if (relevant.Count > 0)

@@ -159,7 +159,7 @@ public sealed class ContextBuilder
     {
         var zh = Core.Localization.Loc.IsChinese;
         var shown = world.Notes
-            .Where(n => n.Category != Core.Story.NoteCategory.Marker)
+            .Where(n => n.Category != Core.Story.NoteCategory.Archive)
             .OrderByDescending(n => n.Pinned).ThenByDescending(n => n.Category == Core.Story.NoteCategory.Recipe).ThenByDescending(n => n.Minute)
             .Take(MaxNotes)
             .ToList();
@@ -194,10 +194,10 @@ public sealed class ContextBuilder
                 VitalKind.Health => zh ? "身负重伤：伤口仍在渗血作痛，剧烈动作会扯痛伤处。" : "Badly wounded: hurt and bleeding; sharp effort pains them.",
                 VitalKind.Stamina when v.Current == 0 => zh ? "体力耗竭：四肢发软打颤，勉强才站得住脚。" : "Stamina spent: utterly drained, trembling, barely able to stay upright.",
                 VitalKind.Stamina => zh ? "疲惫不堪：呼吸发沉、浑身乏力，急需歇脚喘息。" : "Exhausted and winded: heavy-limbed, needing rest soon.",
-                VitalKind.Hunger when v.Current == 0 => zh ? "饥肠辘辘：腹中空虚发晕，浑身冒虚汗。" : "Starving: hollow-bellied and dizzy from want of food.",
-                VitalKind.Hunger => zh ? "饥饿难耐：胃里阵阵作响发紧，急需进食。" : "Sharp hunger: stomach gnawing with need of food.",
-                VitalKind.Thirst when v.Current == 0 => zh ? "极度干渴：嘴唇干裂、嗓子像冒烟，一阵阵发晕。" : "Parched: cracked lips, dry throat, light-headed from lack of water.",
-                VitalKind.Thirst => zh ? "口干舌燥：咽喉干涩发紧，急需干净饮水。" : "Dry-mouthed thirst: parched throat needing clean water soon.",
+                VitalKind.Food when v.Current == 0 => zh ? "饥肠辘辘：腹中空虚发晕，浑身冒虚汗。" : "Starving: hollow-bellied and dizzy from want of food.",
+                VitalKind.Food => zh ? "饥饿难耐：胃里阵阵作响发紧，急需进食。" : "Sharp hunger: stomach gnawing with need of food.",
+                VitalKind.Water when v.Current == 0 => zh ? "极度干渴：嘴唇干裂、嗓子像冒烟，一阵阵发晕。" : "Parched: cracked lips, dry throat, light-headed from lack of water.",
+                VitalKind.Water => zh ? "口干舌燥：咽喉干涩发紧，急需干净饮水。" : "Dry-mouthed thirst: parched throat needing clean water soon.",
                 _ => ""
             };
             if (cue.Length > 0) cues.Add(cue);
@@ -299,12 +299,12 @@ public sealed class ContextBuilder
             var f = (double)st.Current / st.Max;
             s.Add(f <= 0.35 ? (zh ? "力乏气喘" : "winded and heavy-limbed") : f <= 0.75 ? (zh ? "旅途疲乏" : "road-tired") : (zh ? "体力充沛" : "steady-footed"));
         }
-        if (c.Vitals.TryGetValue(VitalKind.Hunger, out var hu) && hu.Max > 0)
+        if (c.Vitals.TryGetValue(VitalKind.Food, out var hu) && hu.Max > 0)
         {
             var f = (double)hu.Current / hu.Max;
             if (f <= 0.3) s.Add(zh ? "饥肠辘辘" : "gnawed by hunger"); else if (f <= 0.55) s.Add(zh ? "腹中渐空" : "empty-bellied");
         }
-        if (c.Vitals.TryGetValue(VitalKind.Thirst, out var th) && th.Max > 0)
+        if (c.Vitals.TryGetValue(VitalKind.Water, out var th) && th.Max > 0)
         {
             var f = (double)th.Current / th.Max;
             if (f <= 0.35) s.Add(zh ? "嗓干口渴" : "dry-throated and parched"); else if (f <= 0.55) s.Add(zh ? "略感口渴" : "thirsty");
@@ -330,9 +330,9 @@ public sealed class ContextBuilder
             switch (e.Kind)
             {
                 case EntryKind.Prologue:
-                case EntryKind.Scene:
+                case EntryKind.Narration:
                 case EntryKind.Player:
-                case EntryKind.Dice:
+                case EntryKind.Roll:
                     break;
                 default:
                     continue;
@@ -340,7 +340,7 @@ public sealed class ContextBuilder
 
             var entry = e.Kind == EntryKind.Prologue ? (zh ? "序幕：" : "PROLOGUE: ") + e.Text
                         : e.Kind == EntryKind.Player ? (zh ? "玩家：" : "PLAYER: ") + e.Text
-                        : e.Kind == EntryKind.Dice ? (zh ? "检定：" : "ROLL: ") + e.Text
+                        : e.Kind == EntryKind.Roll ? (zh ? "检定：" : "ROLL: ") + e.Text
                         : e.Text;
             if (used + entry.Length > RecentStoryChars && chunks.Count > 0) break;
             chunks.Add(entry);

@@ -40,16 +40,16 @@ public sealed class WorldPack
     public PackManifest GetManifest(GameLanguage? language = null)
     {
         var lang = language ?? Loc.Current;
-        return lang == GameLanguage.Chinese && _manifestZh is not null ? _manifestZh : _manifestEn;
+        return lang == GameLanguage.SimplifiedChinese && _manifestZh is not null ? _manifestZh : _manifestEn;
     }
 
     public bool HasLocalizedWorld(GameLanguage language) =>
-        language != GameLanguage.Chinese || File.Exists(Path.Combine(Folder, WorldZhFile));
+        language != GameLanguage.SimplifiedChinese || File.Exists(Path.Combine(Folder, WorldZhFile));
 
     public string GetStartWorldPath(GameLanguage? language = null)
     {
         var lang = language ?? Loc.Current;
-        if (lang == GameLanguage.Chinese)
+        if (lang == GameLanguage.SimplifiedChinese)
         {
             var zh = Path.Combine(Folder, WorldZhFile);
             if (File.Exists(zh)) return zh;
@@ -92,11 +92,11 @@ public sealed class WorldPack
     public string Prompt(string name, GameLanguage? language = null)
     {
         var lang = language ?? Loc.Current;
-        if (lang == GameLanguage.Chinese)
+        if (lang == GameLanguage.SimplifiedChinese)
         {
             var zhPromptPath = Path.Combine(Folder, "prompts", "zh", $"{name}.md");
             if (File.Exists(zhPromptPath)) return File.ReadAllText(zhPromptPath).Trim();
-            var corePath = Content.CorePromptPath(name, GameLanguage.Chinese);
+            var corePath = Content.CorePromptPath(name, GameLanguage.SimplifiedChinese);
             if (corePath is not null) return File.ReadAllText(corePath).Trim();
         }
         var path = Path.Combine(Folder, "prompts", $"{name}.md");
@@ -113,7 +113,7 @@ public sealed class WorldPack
         var m = GetManifest(lang);
         var toneZhDir = Path.Combine(Folder, "tone", "zh");
         var toneDir = Path.Combine(Folder, "tone");
-        string[] tone = lang == GameLanguage.Chinese && Directory.Exists(toneZhDir)
+        string[] tone = lang == GameLanguage.SimplifiedChinese && Directory.Exists(toneZhDir)
             ? Directory.GetFiles(toneZhDir, "*.md").Order().ToArray()
             : lang == GameLanguage.English && Directory.Exists(toneDir)
                 ? Directory.GetFiles(toneDir, "*.md").Order().ToArray()   // explicit: the pack's own English pool
