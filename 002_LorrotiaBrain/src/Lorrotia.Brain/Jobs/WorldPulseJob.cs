@@ -101,7 +101,7 @@ public sealed class WorldPulseJob : IBackgroundJob
     public static string RollCatalyst(WorldState world)
     {
         bool cn = Loc.IsChinese;
-        var rng = new SeededRandom(HashCode.Combine(world.Seed, (int)world.Clock.TotalMinutes, world.Journal.Count));
+        var rng = new SeededRandom(unchecked((world.Seed * 31 + (int)world.Clock.TotalMinutes) * 31 + world.Journal.Count));
         int power = rng.Between(1, 20), twist = rng.Between(1, 6);
         string catalyst = power switch
         {

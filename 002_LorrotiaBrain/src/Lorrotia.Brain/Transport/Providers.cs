@@ -83,41 +83,41 @@ public sealed class ScriptedTransport(Func<ModelRequest, string> reply, string n
 
     private static string OfflineEnglish(ModelRequest request, int n) => request.Phase switch
     {
-        BrainPhase.Intent => Json(new { outcome = Echo(Action(request.User)), tone = "The player acts.", bonuses = Array.Empty<object>(), difficulty = 5 }),
+        BrainPhase.Intent => Json(new { echo = Echo(Action(request.User)), summary = "The player acts.", checks = Array.Empty<object>(), minutes = 5 }),
         BrainPhase.Narrate => Json(new
         {
             narration = Narration(n, Action(request.User)),
-            events = new object[] { new { type = "advance_time", minutes = 5 } },
-            choices = Action(request.User).Length == 0
-                ? new object[] { new { label = "Refuse the demand", action = "I keep a hand near my weapon and refuse to hand anything over." },
-                                 new { label = "Ask their terms", action = "I ask what it takes to settle this without trouble." },
-                                 new { label = "Look around", action = "I look around carefully." } }
-                : new object[] { new { label = "Look around", action = "I look around carefully." } }
+            changes = new object[] { new { op = "advance_time", minutes = 5 } },
+            actions = Action(request.User).Length == 0
+                ? new object[] { new { label = "Refuse the demand", command = "I keep a hand near my weapon and refuse to hand anything over." },
+                                 new { label = "Ask their terms", command = "I ask what it takes to settle this without trouble." },
+                                 new { label = "Look around", command = "I look around carefully." } }
+                : new object[] { new { label = "Look around", command = "I look around carefully." } }
         }),
         BrainPhase.Genesis => Json(new
         {
             summary = "Master plan seeded (offline).",
             changes = new object[]
             {
-                new { type = "set_spine", opening = "Forces in the dark gather around your path, waiting to see which way you turn.", opening_hook = "You stand at the edge of an opening crisis that demands an answer.", setting = new { managed_stakes_delta = "tense, expectant dusk", rumor = "rumors moving ahead of you" },
-                    master_plan = new object[]
+                new { op = "set_spine", centralCrisis = "Forces in the dark gather around your path, waiting to see which way you turn.", playerAnchor = "You stand at the edge of an opening crisis that demands an answer.", environment = new { managed_stakes_delta = "tense, expectant dusk", rumor = "rumors moving ahead of you" },
+                    fronts = new object[]
                     {
-                        new { plan_id = "gathering_shadow", title = "The Gathering Shadow", objective = "Seize control before dawn", trigger_conditions = new[] { "Scouts test the outer gates.", "Roads are closed to travelers.", "An ally is cornered.", "The usurper strikes openly." }, target_outcome = "The realm locks down under hostile rule.", fail_forward = "If thwarted early, scattered lieutenants raid the countryside instead." },
-                        new { plan_id = "unquiet_rumor", title = "Whispered Betrayal", objective = "Turn trusted hands against each other", trigger_conditions = new[] { "A forged order circulates.", "A watch captain changes loyalties.", "Innocent messengers are arrested." }, target_outcome = "No sanctuary remains safe from suspicion.", fail_forward = "If exposed, the conspirators burn their ledgers and hire mercenaries." }
+                        new { id = "gathering_shadow", title = "The Gathering Shadow", impulse = "Seize control before dawn", portents = new[] { "Scouts test the outer gates.", "Roads are closed to travelers.", "An ally is cornered.", "The usurper strikes openly." }, impendingDoom = "The realm locks down under hostile rule.", pivotRule = "If thwarted early, scattered lieutenants raid the countryside instead." },
+                        new { id = "unquiet_rumor", title = "Whispered Betrayal", impulse = "Turn trusted hands against each other", portents = new[] { "A forged order circulates.", "A watch captain changes loyalties.", "Innocent messengers are arrested." }, impendingDoom = "No sanctuary remains safe from suspicion.", pivotRule = "If exposed, the conspirators burn their ledgers and hire mercenaries." }
                     }
                 },
-                new { type = "clue", clue_id = "offline_clue_1", fact = "Someone near the gate accepted coin before dark.", pointers = new[] { "muddy bootprints by the side postern", "a nervous stable hand", "an unsealed wax receipt" }, target_plan = "gathering_shadow" },
-                new { type = "butterfly", hook_id = "offline_opening_ripple", observed = "You survived the opening shock.", ripple = "Those who expected your silence now scramble to adjust.", potential_bridge = "A patrol or scout arrives carrying orders meant for someone else." }
+                new { op = "clue", id = "offline_clue_1", truth = "Someone near the gate accepted coin before dark.", hints = new[] { "muddy bootprints by the side postern", "a nervous stable hand", "an unsealed wax receipt" }, front = "gathering_shadow" },
+                new { op = "butterfly", id = "offline_opening_ripple", cause = "You survived the opening shock.", effect = "Those who expected your silence now scramble to adjust.", pendingPayoff = "A patrol or scout arrives carrying orders meant for someone else." }
             }
         }),
         BrainPhase.StateKeeper => "{\"summary\": \"Ledger checked (offline).\", \"changes\": []}",
         BrainPhase.Chronicle => Json(new
         {
-            chapter = ChapterTitles[n % ChapterTitles.Length],
-            summary = "The night went on, and nothing was quite as it looked.",
-            body = "You moved through the dark and the wet, asking questions and keeping your own counsel. People answered some of them, and lied about others. (Offline chapter: set a real storyteller for real summaries.)"
+            title = ChapterTitles[n % ChapterTitles.Length],
+            description = "The night went on, and nothing was quite as it looked.",
+            synopsis = "You moved through the dark and the wet, asking questions and keeping your own counsel. People answered some of them, and lied about others. (Offline chapter: set a real storyteller for real summaries.)"
         }),
-        BrainPhase.Notes => n % 3 == 0 ? Json(new { notes = new[] { new { note_id = $"offline_note_{n}", type = "knowledge", title = "Something I noticed", content = "The wind has turned. I should remember where I left the path. (Offline note.)" } } }) : "{\"notes\": []}",
+        BrainPhase.Notes => n % 3 == 0 ? Json(new { notes = new[] { new { id = $"offline_note_{n}", category = "knowledge", title = "Something I noticed", text = "The wind has turned. I should remember where I left the path. (Offline note.)" } } }) : "{\"notes\": []}",
         BrainPhase.WorldPulse => "{\"summary\": \"Nothing moved (offline).\", \"changes\": []}",
         BrainPhase.Translate => "{\"items\": {}}",
         _ => "{}"
@@ -127,20 +127,20 @@ public sealed class ScriptedTransport(Func<ModelRequest, string> reply, string n
     {
         BrainPhase.Intent => Json(new
         {
-            outcome = EchoZh(Action(request.User)),
-            tone = "玩家采取行动。",
-            bonuses = Array.Empty<object>(),
-            difficulty = 5
+            echo = EchoZh(Action(request.User)),
+            summary = "玩家采取行动。",
+            checks = Array.Empty<object>(),
+            minutes = 5
         }),
         BrainPhase.Narrate => Json(new
         {
             narration = NarrationZh(n, Action(request.User)),
-            events = new object[] { new { type = "advance_time", minutes = 5 } },
-            choices = Action(request.User).Length == 0
-                ? new object[] { new { label = "按住兵刃拒绝交出", action = "我手按随身兵刃，拒绝把怀里的东西交出去。" },
-                                 new { label = "试探对方条件", action = "我开口试探对方究竟开什么价码才肯罢休。" },
-                                 new { label = "环顾四周", action = "我仔细环顾四周。" } }
-                : new object[] { new { label = "环顾四周", action = "我仔细环顾四周。" } }
+            changes = new object[] { new { op = "advance_time", minutes = 5 } },
+            actions = Action(request.User).Length == 0
+                ? new object[] { new { label = "按住兵刃拒绝交出", command = "我手按随身兵刃，拒绝把怀里的东西交出去。" },
+                                 new { label = "试探对方条件", command = "我开口试探对方究竟开什么价码才肯罢休。" },
+                                 new { label = "环顾四周", command = "我仔细环顾四周。" } }
+                : new object[] { new { label = "环顾四周", command = "我仔细环顾四周。" } }
         }),
         BrainPhase.Genesis => Json(new
         {
@@ -149,44 +149,44 @@ public sealed class ScriptedTransport(Func<ModelRequest, string> reply, string n
             {
                 new
                 {
-                    type = "set_spine",
-                    opening = "暗处的势力正悄悄向你落脚之处合拢，观望你会往哪边踏出第一步。",
-                    opening_hook = "你就站在风波骤起的门槛上，局势迫使你不得不作出回应。",
-                    setting = new { managed_stakes_delta = "暮色沉沉，人心紧绷", rumor = "流言比行人走得更快" },
-                    master_plan = new object[]
+                    op = "set_spine",
+                    centralCrisis = "暗处的势力正悄悄向你落脚之处合拢，观望你会往哪边踏出第一步。",
+                    playerAnchor = "你就站在风波骤起的门槛上，局势迫使你不得不作出回应。",
+                    environment = new { managed_stakes_delta = "暮色沉沉，人心紧绷", rumor = "流言比行人走得更快" },
+                    fronts = new object[]
                     {
                         new
                         {
-                            plan_id = "gathering_shadow",
+                            id = "gathering_shadow",
                             title = "暗流逼近",
-                            objective = "趁天明前抢占要道与实权",
-                            trigger_conditions = new[] { "暗哨开始试探外围通道。", "过往行旅遭到盘查阻拦。", "一名知情者被逼进死角。", "幕后主使撕破脸皮直接出手。" },
-                            target_outcome = "整片地界在敌意搜捕与封锁下彻底闭门。",
-                            fail_forward = "若早期受挫，散落的同伙会转为沿途劫掠与灭口。"
+                            impulse = "趁天明前抢占要道与实权",
+                            portents = new[] { "暗哨开始试探外围通道。", "过往行旅遭到盘查阻拦。", "一名知情者被逼进死角。", "幕后主使撕破脸皮直接出手。" },
+                            impendingDoom = "整片地界在敌意搜捕与封锁下彻底闭门。",
+                            pivotRule = "若早期受挫，散落的同伙会转为沿途劫掠与灭口。"
                         },
                         new
                         {
-                            plan_id = "unquiet_rumor",
+                            id = "unquiet_rumor",
                             title = "暗中生变",
-                            objective = "挑拨原本互信的人手反目成仇",
-                            trigger_conditions = new[] { "一纸伪造的命令在暗中流传。", "某个把门守卫悄然换了立场。", "无辜的信使在半道被扣押。" },
-                            target_outcome = "猜忌蔓延，再无一处落脚地可称安稳。",
-                            fail_forward = "若败露，同谋者会烧毁账册并另雇刀手灭口。"
+                            impulse = "挑拨原本互信的人手反目成仇",
+                            portents = new[] { "一纸伪造的命令在暗中流传。", "某个把门守卫悄然换了立场。", "无辜的信使在半道被扣押。" },
+                            impendingDoom = "猜忌蔓延，再无一处落脚地可称安稳。",
+                            pivotRule = "若败露，同谋者会烧毁账册并另雇刀手灭口。"
                         }
                     }
                 },
-                new { type = "clue", clue_id = "offline_clue_1", fact = "天黑前有人在门旁偷偷收过钱。", pointers = new[] { "侧门石阶旁的泥泞靴印", "神色慌张的马夫", "一张没有盖印的油蜡收据" }, target_plan = "gathering_shadow" },
-                new { type = "butterfly", hook_id = "offline_opening_ripple", observed = "你安然熬过了最初那场变故。", ripple = "原本料定你会闭嘴或失手的人不得不临时变阵。", potential_bridge = "一支巡逻人马或信使不久后将带着发给别人的密令赶来。" }
+                new { op = "clue", id = "offline_clue_1", truth = "天黑前有人在门旁偷偷收过钱。", hints = new[] { "侧门石阶旁的泥泞靴印", "神色慌张的马夫", "一张没有盖印的油蜡收据" }, front = "gathering_shadow" },
+                new { op = "butterfly", id = "offline_opening_ripple", cause = "你安然熬过了最初那场变故。", effect = "原本料定你会闭嘴或失手的人不得不临时变阵。", pendingPayoff = "一支巡逻人马或信使不久后将带着发给别人的密令赶来。" }
             }
         }),
         BrainPhase.StateKeeper => "{\"summary\": \"账本已核对（离线模式）。\", \"changes\": []}",
         BrainPhase.Chronicle => Json(new
         {
-            chapter = ChapterTitlesZh[n % ChapterTitlesZh.Length],
-            summary = "夜色渐深，眼见的一切都未必如表面那般安分。",
-            body = "你在湿冷与暗影中来回奔走，四处打听消息，也守着自己的秘密。有人回答了你的几句追问，另一些问题则只换来半真半假的敷衍。（离线章节：切换真实叙事者即可生成完整剧情回顾。）"
+            title = ChapterTitlesZh[n % ChapterTitlesZh.Length],
+            description = "夜色渐深，眼见的一切都未必如表面那般安分。",
+            synopsis = "你在湿冷与暗影中来回奔走，四处打听消息，也守着自己的秘密。有人回答了你的几句追问，另一些问题则只换来半真半假的敷衍。（离线章节：切换真实叙事者即可生成完整剧情回顾。）"
         }),
-        BrainPhase.Notes => n % 3 == 0 ? Json(new { notes = new[] { new { note_id = $"offline_note_{n}", type = "knowledge", title = "留意到的事", content = "风向变了。我得记牢自己是从哪条岔路走过来的。（离线笔记。）" } } }) : "{\"notes\": []}",
+        BrainPhase.Notes => n % 3 == 0 ? Json(new { notes = new[] { new { id = $"offline_note_{n}", category = "knowledge", title = "留意到的事", text = "风向变了。我得记牢自己是从哪条岔路走过来的。（离线笔记。）" } } }) : "{\"notes\": []}",
         BrainPhase.WorldPulse => "{\"summary\": \"周边暂未起大波澜（离线模式）。\", \"changes\": []}",
         BrainPhase.Translate => "{\"items\": {}}",
         _ => "{}"
