@@ -200,7 +200,7 @@ public partial class GameRoot : Node
         SavePath = ResolveSavePath();
         Brain = PlayerSettings.Current.ToBrain();
         SaveUpgradeReport upgrade = default;
-        var (state, pack) = SaveSlot.LoadOrStart(fresh ? null : SavePath, Content, packId ?? Brain.World, ref upgrade);
+        var (state, pack) = SaveSlot.LoadOrStart(fresh ? null : SavePath, Content, packId ?? Brain.World, out upgrade);
 
         if (Session is not null) // hot-swap away from the previous session
         {
@@ -284,7 +284,7 @@ public partial class GameRoot : Node
     private void NotifyArrivals(GameView view)
     {
         foreach (var note in view.Notes)
-            if (_knownNoteIds.Add(note.Id) && note.Source != NoteSource.Znovak)
+            if (_knownNoteIds.Add(note.Id) && note.Source != NoteSource.Player)
                 Lorrotia.Game.UI.Shell.AppShell.Instance?.Whisper(UiStrings.WhisperNoted(note.Title));
 
         if (view.Story.Chapters.Count > _knownChapters)
@@ -304,7 +304,7 @@ public partial class GameRoot : Node
             var tag = line.Kind switch
             {
                 EntryKind.Player => $"> {line.Text}",
-                EntryKind.Narration or EntryKind.Seeded => $"\n{line.Text}\n",
+                EntryKind.Narration or EntryKind.Prologue => $"\n{line.Text}\n",
                 _ => $"  [{line.Kind}] {line.Text}",
             };
             GD.Print(tag);

@@ -28,8 +28,8 @@ public partial class ChapterCard : VBoxContainer
         head.Alignment = BoxContainer.AlignmentMode.Center;
         AddChild(head);
 
-        _title = Ui.Text("", TextStyle.ChapterTitle, breaks: true);
-        _line = Ui.Text("", TextStyle.ChapterLine, breaks: true);
+        _title = Ui.Text("", TextStyle.ChapterTitle, wrap: true);
+        _line = Ui.Text("", TextStyle.ChapterLine, wrap: true);
         _synopsis = Ui.Prose("", "Synopsis");
 
         AddChild(Ui.Space(2));

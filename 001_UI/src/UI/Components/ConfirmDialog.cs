@@ -33,8 +33,8 @@ public partial class ConfirmDialog : Control
             Ui.Button(cancelLabel ?? UiStrings.NotNow, "Ghost", Close),
             confirmButton);
         box.AddChild(Ui.Column(14,
-            Ui.Text(title, TextStyle.ChapterTitle, breaks: true),
-            Ui.Text(text, TextStyle.ReadingMuted, breaks: true),
+            Ui.Text(title, TextStyle.ChapterTitle, wrap: true),
+            Ui.Text(text, TextStyle.ReadingMuted, wrap: true),
             Ui.Space(8),
             buttons));
 

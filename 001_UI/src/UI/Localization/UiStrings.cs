@@ -52,10 +52,10 @@ public static class UiStrings
     // --- Narrator whispers --------------------------------------------------
     public static string WhisperNoted(string title) => T($"Noted: {title}", $"已记下：{title}");
     public static string WhisperChapter(string numeral, string title) => Zh ? $"{numeral}：{title}" : $"Chapter {numeral}: {title}";
-    public static string WhisperTranslating(GameLanguage target) => target == GameLanguage.Zh
+    public static string WhisperTranslating(GameLanguage target) => target == GameLanguage.SimplifiedChinese
         ? "正在将故事与笔记译为简体中文……"
         : "Translating story & notes into English…";
-    public static string WhisperTranslated(GameLanguage target) => target == GameLanguage.Zh
+    public static string WhisperTranslated(GameLanguage target) => target == GameLanguage.SimplifiedChinese
         ? "故事与笔记已译为简体中文。"
         : "Story & notes translated into English.";
     public static string WhisperWorldUpdated => T("The world has grown with new places and rumors.", "这片天地添了新的去处与风闻。");

@@ -16,7 +16,7 @@ public partial class ChronicleScreen : PageScreen
         var story = view.Story;
         SetCaption($"{story.WorldName} · {story.DateLabel}");
 
-        Section(UiStrings.TheLand, first: 0);
+        Section(UiStrings.TheLand, topGap: 0);
         Body.AddChild(Ui.Prose(story.Premise, "Synopsis"));
 
         if (story.Chapters.Count == 0)
@@ -26,7 +26,7 @@ public partial class ChronicleScreen : PageScreen
             return;
         }
 
-        Section(UiStrings.Chapters, first: 34);
+        Section(UiStrings.Chapters, topGap: 34);
         var cards = new List<ChapterCard>();
         foreach (var chapter in story.Chapters)
         {

@@ -36,7 +36,7 @@ public partial class CreateScreen : PageScreen
             ? UiStrings.CreateEmptyCaption
             : UiStrings.CreateCaptionWithItems(string.Join(inventory, carrying.Select(i => i.Name))));
 
-        var recipes = view.Notes.Where(n => n.Category is NoteCategory.Crafting).ToList();
+        var recipes = view.Notes.Where(n => n.Category is NoteCategory.Recipe).ToList();
         if (recipes.Count == 0)
         {
             Body.AddChild(new EmptyState("recipes", UiStrings.CreateEmpty));

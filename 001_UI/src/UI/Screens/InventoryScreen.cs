@@ -37,7 +37,7 @@ public partial class InventoryScreen : PageScreen
         var name = item.Name;
         var actions = Ui.Row(12);
         actions.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
-        if (item.Kind == ItemKind.Equipment)
+        if (item.Kind == ItemKind.Gear)
         {
             var next = !item.Equipped;
             actions.AddChild(Ui.Button(item.Equipped ? UiStrings.Unequip : UiStrings.Equip, "Ghost",
@@ -67,7 +67,7 @@ public partial class InventoryScreen : PageScreen
             tags.Add(UiStrings.EquippedTag);
         if (!string.IsNullOrWhiteSpace(item.Condition))
             tags.Add(item.Condition.Trim());
-        if (item.Kind != ItemKind.Unclassified)
+        if (item.Kind != ItemKind.Misc)
             tags.Add(Lorrotia.Core.Localization.Loc.ItemKindLabel(item.Kind));
         return string.Join(" · ", tags);
     }

@@ -170,6 +170,6 @@ public partial class PlacesScreen : PageScreen
     private static void Travel(string action)
     {
         AppShell.Instance.Open("story");
-        GameScreen.Root.Submit(action, ActionSource.Player);
+        GameScreen.Root.Submit(action, ActionSource.Clicked);
     }
 }

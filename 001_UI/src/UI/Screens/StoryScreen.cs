@@ -120,10 +120,10 @@ public partial class StoryScreen : GameScreen
     void OnSubmitted(string text)
     {
         _scroll.StickToBottom();
-        Root.Submit(text, ActionSource.Player);
+        Root.Submit(text, ActionSource.Typed);
     }
 
-    void JumpToEnd() => _scroll.ScrollToBottom(animate: false);
+    void JumpToEnd() => _scroll.ScrollToBottom(animated: false);
 
     /// Chapters are drawn once per count: only chapters beyond the ones
     /// already drawn are added, followed again by the closing rule.
@@ -191,6 +191,47 @@ public partial class StoryScreen : GameScreen
         }
 
         if (anchor is not null) KeepInPlace(anchor, y);
+    }
+
+    /// A line's row, drawn by its kind: the prologue and the narration as
+    /// paragraphs (the narration that answers the opening on its raised
+    /// sheet), the player's line as an action line, dice and changes as
+    /// margin notes shown per the setting, warnings and the story's own
+    /// lines as captions. The first row has no gap above it.
+    static Row Make(StoryLine line, EntryKind? previous, bool first)
+    {
+        Control content;
+        Action<string> setText;
+        if (line.Kind is EntryKind.Narration or EntryKind.Prologue)
+        {
+            var box = Ui.Column(Tokens.ParagraphGap);
+            var variation = line.Kind == EntryKind.Prologue ? "Prologue" : "Prose";
+            SetParagraphs(box, line.Text, variation);
+            setText = text => SetParagraphs(box, text, variation);
+            content = line.Kind == EntryKind.Narration && previous == EntryKind.System ? WrapOpeningContinuation(box) : box;
+        }
+        else if (line.Kind == EntryKind.Player)
+        {
+            var action = new PlayerActionLine(line.Text);
+            setText = text => action.Text = text;
+            content = action;
+        }
+        else
+        {
+            var note = Ui.Text(line.Text, line.Kind switch
+            {
+                EntryKind.Warning => TextStyle.Caption,
+                EntryKind.System => TextStyle.Meta,
+                _ => TextStyle.MarginNote,
+            });
+            setText = text => note.Text = text;
+            content = note;
+        }
+
+        var marginNote = line.Kind is EntryKind.Roll or EntryKind.Change;
+        var node = Ui.Margin(content, 0, first ? 0 : marginNote ? 8 : Tokens.ParagraphGap, 0, 0);
+        if (marginNote) node.Visible = PlayerSettings.Current.ShowMarginNotes;
+        return new Row(node, line.Kind, setText);
     }
 
     static PanelContainer WrapOpeningContinuation(Control child)
@@ -272,7 +313,7 @@ public partial class StoryScreen : GameScreen
     void ApplySettings()
     {
         // Live: the setting takes effect without waiting for the next draw.
-        foreach (var row in _rows.Values.Where(r => r.Kind is EntryKind.Prefix or EntryKind.Continuation))
+        foreach (var row in _rows.Values.Where(r => r.Kind is EntryKind.Roll or EntryKind.Change))
             row.Node.Visible = PlayerSettings.Current.ShowMarginNotes;
     }
 

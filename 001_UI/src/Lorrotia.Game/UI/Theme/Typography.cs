@@ -1,5 +1,5 @@
 using Godot;
-using static Lorrotia.Game.UI.Theme.ThemeKeys;
+using static Lorrotia.Game.UI.Theme.Tokens;
 
 namespace Lorrotia.Game.UI.Theme;
 

@@ -55,7 +55,7 @@ public partial class SmoothScroll : ScrollContainer
     {
         if (e is InputEventMouseButton { Pressed: true } wheel
             && wheel.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelDown
-            && !Theme.Motion.Reduced)
+            && !Theme::Motion.Reduced)
         {
             var from = _target >= 0f ? _target : ScrollVertical;
             var delta = WheelStep * (wheel.Factor > 0 ? wheel.Factor : 1f)
@@ -89,7 +89,7 @@ public partial class SmoothScroll : ScrollContainer
 
     private void Glide(float to, bool animated)
     {
-        if (!animated || Theme.Motion.Reduced) { _target = -1f; ScrollVertical = Mathf.RoundToInt(to); return; }
+        if (!animated || Theme::Motion.Reduced) { _target = -1f; ScrollVertical = Mathf.RoundToInt(to); return; }
         _target = to;
     }
 

@@ -32,7 +32,7 @@ public partial class TabStrip : VBoxContainer
             ButtonGroup = _group, MouseDefaultCursorShape = CursorShape.PointingHand };
         if (icon != null)
         {
-            tab.Icon = Theme.Icons.Get(icon);
+            tab.Icon = Theme::Icons.Get(icon);
             tab.ExpandIcon = false;
             tab.AddThemeConstantOverride("icon_max_width", 20);
             tab.AddThemeConstantOverride("h_separation", 10);

@@ -10,8 +10,9 @@ namespace Lorrotia.Game.UI.Components;
 public static class Ui
 {
     public static Label Text(string text,
-        Theme.TextStyle style = Theme.TextStyle.Interface, bool wrap = true)
-        => new()
+        Theme.TextStyle style = Theme.TextStyle.Interface, bool wrap = true, bool small = false, bool selectable = false)
+    {
+        var label = new Label
         {
             Text = text,
             ThemeTypeVariation = style.ToString(),
@@ -19,6 +20,17 @@ public static class Ui
             MouseFilter = Control.MouseFilterEnum.Ignore,
             SizeFlagsHorizontal = wrap ? Control.SizeFlags.ExpandFill : Control.SizeFlags.ShrinkBegin,
         };
+        // Small: the size of the reading chrome's small labels.
+        if (small) label.AddThemeFontSizeOverride("font_size", Theme.Typography.Size(Theme.TextStyle.Meta));
+        // A Label cannot hold a selection: a selectable one takes the mouse and copies its text on a double click.
+        if (selectable)
+        {
+            label.MouseFilter = Control.MouseFilterEnum.Pass;
+            label.MouseDefaultCursorShape = Control.CursorShape.Ibeam;
+            label.GuiInput += e => { if (e is InputEventMouseButton { DoubleClick: true }) DisplayServer.ClipboardSet(label.Text); };
+        }
+        return label;
+    }
 
     public static RichTextLabel Prose(string text, string variation = "Prose")
         => new()
@@ -61,6 +73,9 @@ public static class Ui
         m.AddChild(child);
         return m;
     }
+
+    /// <summary>Pad a control by the same inset left and right, and above and below.</summary>
+    public static MarginContainer Margin(Control child, int x, int y) => Margin(child, x, y, x, y);
 
     public static Button Button(string text, string variation, System.Action onPressed,
         string tooltip = null)

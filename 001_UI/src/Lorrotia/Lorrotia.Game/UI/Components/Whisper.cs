@@ -17,13 +17,13 @@ public partial class Whisper : PanelContainer
     {
         ThemeTypeVariation = "Whisper";
         MouseFilter = Control.MouseFilterEnum.Ignore;
-        AddChild(Ui.Text(text, Theme.TextStyle.Caption, wrap: false));
+        AddChild(Ui.Text(text, Theme::TextStyle.Caption, wrap: false));
         Seconds = seconds;
     }
 
     public override void _Ready()
     {
-        Theme.Motion.FadeIn(this, 0.42f);
+        Theme::Motion.FadeIn(this, 0.42f);
         var tween = CreateTween();
         tween.TweenInterval(Seconds);
         tween.TweenProperty(this, "modulate:a", 0.0f, 0.8);

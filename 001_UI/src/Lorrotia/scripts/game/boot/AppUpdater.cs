@@ -59,7 +59,7 @@ public sealed class AppUpdater
                     !string.IsNullOrEmpty(CurrentVersion) &&
                     (Godot.OS.HasFeature("editor") || Godot.OS.IsDebugBuild()
                         ? !string.IsNullOrEmpty(
-                            Environment.GetEnvironmentVariable("LORROTIA_UPDATE_URL"))
+                            System.Environment.GetEnvironmentVariable("LORROTIA_UPDATE_URL"))
                         : true);
     }
 

@@ -58,6 +58,10 @@ public partial class IconButton : Button
         set { _marked = value; QueueRedraw(); }
     }
 
+    /// <summary>The icon brightens while hovered, focused or active, and rests dimmer otherwise.</summary>
+    private void Refresh() =>
+        Motion.To(_icon, ref _tween, "modulate:a", _hovered || _active || HasFocus() ? Tokens.IconHover : Tokens.IconRest);
+
     public override void _Draw()
     {
         if (Marked && !_active)

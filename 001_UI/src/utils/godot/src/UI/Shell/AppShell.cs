@@ -148,7 +148,7 @@ public partial class AppShell : Control
         _language = Loc.Current;
         Theme = ThemeFactory.Build();
         if (languageChanged) _nav.RefreshLabels();
-        _host.Reset(forget: languageChanged);
+        _host.Reset(resetStory: languageChanged);
         OnView(GameRoot.Instance.View);
     }
 
@@ -189,7 +189,7 @@ public partial class AppShell : Control
         bar.AddThemeStyleboxOverride("panel", barStyle);
 
         var brand = Row(0, _identity, Spring(), new Hairline(vertical: true,
-            tint: Tokens.LineBright with { A = 0.6f }, length: 56));
+            color: Tokens.LineBright with { A = 0.6f }, length: 56));
         brand.CustomMinimumSize = new Vector2(388, 0);
         brand.Alignment = BoxContainer.AlignmentMode.Center;
 

@@ -86,7 +86,7 @@ public static class DevShots
         var tree = shell.GetTree();
         await Wait(tree, 0.4);
         if (shell.Host.Current is { } live && FindScroll(live) is { } scroll)
-            if (top) scroll.ScrollToTop(animate: false); else scroll.ScrollToBottom(animate: false);
+            if (top) scroll.ScrollToTop(animated: false); else scroll.ScrollToBottom(animated: false);
         await Wait(tree, 0.9);
         await Snap(shell, path);
     }
