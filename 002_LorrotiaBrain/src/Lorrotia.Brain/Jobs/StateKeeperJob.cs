@@ -63,7 +63,7 @@ public sealed class StateKeeperJob : IBackgroundJob
         {
             if (r.Outcome is { Applied: true, Visible: true } && r.Change is AddItem or RemoveItem or AdjustCoins or AddCondition or RemoveCondition)
             {
-                c.World.Journal.Add(c.World.Clock.TotalMinutes, EntryKind.System, r.Outcome.Message);
+                c.World.Journal.Add(c.World.Clock.TotalMinutes, EntryKind.Change, r.Outcome.Message);
             }
         }
         c.World.NoticeSurroundings();
