@@ -157,7 +157,7 @@ public partial class GameRoot : Node
     {
         var target = Loc.Parse(code);
         PlayerSettings.Update(s => s.Language = Loc.Code(target));
-        await Guard(Session.SetLanguageAsync(target, _quit.Token));
+        await Guard(Session.SetLanguageAsync(Loc.Current, _quit.Token));
     }
 
     public Texture2D? ArtTexture(string key)
