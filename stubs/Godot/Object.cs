@@ -17,7 +17,7 @@ public partial class GodotObject
     public Error EmitSignal(StringName signal, params Variant[] args)
     {
         var name = Loop.Pascal(signal);
-        for (var type = GetType(); type is not null; type = type.BaseType)
+        foreach (var type in Loop.Hierarchy(GetType()))
         {
             var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
             if (field is null || !typeof(Delegate).IsAssignableFrom(field.FieldType)) continue;
@@ -52,7 +52,8 @@ public partial class GodotObject
         {
             if (Freed) return;
             var name = (string)method;
-            var target = GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            var target = Loop.Hierarchy(GetType())
+                .SelectMany(t => t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .FirstOrDefault(m => (m.Name == name || m.Name == Loop.Pascal(name)) && m.GetParameters().Length == args.Length);
             if (target is null) { GD.PushError($"Method not found: {name}"); return; }
             var values = target.GetParameters().Select((p, i) => args[i].To(p.ParameterType)).ToArray();
@@ -84,10 +85,10 @@ public partial class GodotObject
 
     private PropertyInfo Property(string name)
     {
-        for (var type = GetType(); type is not null; type = type.BaseType)
-            if (type.GetProperty(Loop.Pascal(name), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } found)
-                return found;
-        throw new InvalidOperationException($"{GetType().Name} has no property '{name}'");
+        return Loop.Hierarchy(GetType())
+            .Select(t => t.GetProperty(Loop.Pascal(name), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            .FirstOrDefault(p => p is not null)
+            ?? throw new InvalidOperationException($"{GetType().Name} has no property '{name}'");
     }
 }
 
@@ -269,6 +270,12 @@ internal static class Loop
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e.InnerException);
             throw;
         }
+    }
+
+    /// <summary>The type and its base types, most derived first.</summary>
+    public static IEnumerable<Type> Hierarchy(Type type)
+    {
+        for (; type is not null; type = type.BaseType) yield return type;
     }
 
     /// <summary>"text_submitted" → "TextSubmitted"; a PascalCase name stays as it is.</summary>
