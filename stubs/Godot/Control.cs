@@ -131,6 +131,7 @@ public partial class Control : CanvasItem
 
     public void AddThemeConstantOverride(StringName name, int constant) => _constants[name] = constant;
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => _styleboxes[name] = stylebox;
+    public void AddThemeFontSizeOverride(StringName name, int fontSize) => _constants[name] = fontSize;
 
     public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
 

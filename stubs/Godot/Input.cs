@@ -47,6 +47,7 @@ public partial class InputEventMouseButton : InputEventMouse
     public MouseButton ButtonIndex { get; set; }
     public float Factor { get; set; } = 1f;
     public bool Pressed { get; set; }
+    public bool DoubleClick { get; set; }
 }
 
 public partial class InputEventGesture : InputEventWithModifiers { }

@@ -86,6 +86,10 @@ public static class DisplayServer
 {
     public static string GetName() => "headless";
 
+    /// <summary>The clipboard, kept in the process.</summary>
+    public static string Clipboard { get; private set; } = "";
+    public static void ClipboardSet(string clipboard) => Clipboard = clipboard;
+
     /// <summary>Headless has no screens: an empty rectangle.</summary>
     public static Rect2I ScreenGetUsableRect(int screen = -1) => default;
 }
