@@ -66,4 +66,16 @@ public sealed class RunningGame : IDisposable
         Tree.Shutdown();
         SynchronizationContext.SetSynchronizationContext(_outer);
     }
+
+    /// <summary>The text of each visible label, button and text field under the node, one a line.</summary>
+    public string Shown(Node under) => string.Join("\n", All<Control>(under).Where(c => c.IsVisibleInTree())
+        .Select(c => c switch { Label l => l.Text, RichTextLabel r => r.Text, Button b => b.Text, LineEdit e => e.Text, TextEdit t => t.Text, _ => "" })
+        .Where(s => s.Length > 0));
+
+    /// <summary>Presses the first visible button with this text under the node, as a click does, and lets it play.</summary>
+    public void Press(Node under, string text)
+    {
+        All<Button>(under).First(b => b.Text == text && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
+        Settle();
+    }
 }
