@@ -170,6 +170,9 @@ public partial class Control : CanvasItem
     internal int? ThemeConstant(string name) =>
         _constants.TryGetValue(name, out var value) ? value : FromThemes((theme, type) => theme.Constant(type, name));
 
+    /// <summary>The font size this control draws with: from the nearest theme for its type, else the default.</summary>
+    public int GetThemeFontSize(StringName name) => ThemeFontSize(name);
+
     internal int ThemeFontSize(string name = "font_size") =>
         FromThemes((theme, type) => theme.FontSize(type, name)) ?? FromThemes((theme, _) => theme.DefaultFontSize > 0 ? theme.DefaultFontSize : (int?)null) ?? 16;
 
