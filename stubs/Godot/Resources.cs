@@ -23,6 +23,7 @@ public partial class Theme : Resource
 
     internal int? Constant(string type, string name) => _constants.TryGetValue((type, name), out var value) ? value : null;
     internal int? FontSize(string type, string name) => _fontSizes.TryGetValue((type, name), out var value) ? value : null;
+    internal StyleBox Stylebox(string type, string name) => _styleboxes.GetValueOrDefault((type, name));
 
     /// <summary>Each type followed by the base types of its variation.</summary>
     internal IEnumerable<string> WithBases(IEnumerable<string> types)

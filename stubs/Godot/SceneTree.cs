@@ -56,7 +56,7 @@ public partial class SceneTree : GodotObject
     /// <summary>
     /// One iteration of the engine's main loop, in its order: process_frame, deferred calls,
     /// every node's <c>_Process</c> in tree order, deferred calls, timers, tweens, frees queued
-    /// with QueueFree, awaited continuations, then drawing (<c>_Draw</c> of items whose redraw
+    /// with QueueFree, awaited continuations, then layout and drawing (<c>_Draw</c> of items whose redraw
     /// was queued) and RenderingServer's frame_post_draw. Returns true once Quit was called.
     /// </summary>
     public bool Frame(double delta)
@@ -81,6 +81,7 @@ public partial class SceneTree : GodotObject
         Loop.Flush();
         FlushDeletes();
 
+        Control.LayOut(Root);
         foreach (var item in Root.Walk().OfType<CanvasItem>())
             item.DrawIfQueued();
         RenderingServer.Singleton.EmitSignal(RenderingServer.SignalName.FramePostDraw);

@@ -66,4 +66,16 @@ public sealed class RunningGame : IDisposable
         Tree.Shutdown();
         SynchronizationContext.SetSynchronizationContext(_outer);
     }
+
+    /// <summary>Presses and releases a key, as the engine delivers it to the window, and runs a frame.</summary>
+    public void Press(Key key, bool ctrl = false, long unicode = 0)
+    {
+        Tree.Root.PushInput(new InputEventKey { Keycode = key, Unicode = unicode, CtrlPressed = ctrl, Pressed = true });
+        Tree.Root.PushInput(new InputEventKey { Keycode = key, Unicode = unicode, CtrlPressed = ctrl });
+        Frames(1);
+    }
+
+    /// <summary>The text of the visible labels and buttons under a node, one a line, in tree order.</summary>
+    public string Shown(Node under) => string.Join("\n", All<Control>(under).Where(c => c.IsVisibleInTree())
+        .Select(c => c switch { Label l => l.Text, RichTextLabel r => r.Text, Button b => b.Text, _ => "" }).Where(t => t.Length > 0));
 }
