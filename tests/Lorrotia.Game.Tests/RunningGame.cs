@@ -78,4 +78,12 @@ public sealed class RunningGame : IDisposable
         All<Button>(under).First(b => b.Text == text && b.IsVisibleInTree()).EmitSignal(BaseButton.SignalName.Pressed);
         Settle();
     }
+
+    /// <summary>Presses and releases a key, as the engine delivers it to the window, and runs a frame.</summary>
+    public void Press(Key key, bool ctrl = false, long unicode = 0)
+    {
+        Tree.Root.PushInput(new InputEventKey { Keycode = key, Unicode = unicode, CtrlPressed = ctrl, Pressed = true });
+        Tree.Root.PushInput(new InputEventKey { Keycode = key, Unicode = unicode, CtrlPressed = ctrl });
+        Frames(1);
+    }
 }
