@@ -60,6 +60,7 @@ public sealed class SettingsScreenTests : IDisposable
         AppShell.Instance.Open("story");
         game.Frames(2);
         Assert.Contains("雨从漆黑的海面", Shown(game, game.All<StoryScreen>().Single()));
+        Assert.Equal("你要做什么？", game.All<StoryScreen>().Single().Composer.Placeholder);
 
         Pick(game, UiStrings.LanguageLabel, "English");
         Assert.Equal("Wren", world.Player.Name);
@@ -67,6 +68,7 @@ public sealed class SettingsScreenTests : IDisposable
         AppShell.Instance.Open("story");
         game.Frames(2);
         Assert.Contains("Rain slants in", Shown(game, game.All<StoryScreen>().Single()));
+        Assert.Equal("What do you do?", game.All<StoryScreen>().Single().Composer.Placeholder);
     }
 
     [Fact]
