@@ -1,6 +1,7 @@
 using Godot;
 using Lorrotia.Core.Story;
 using Lorrotia.Game.Boot;
+using Lorrotia.Game.UI.Components;
 using Lorrotia.Game.UI.Localization;
 using Lorrotia.Game.UI.Shell;
 
@@ -19,7 +20,12 @@ public class NotesTests
         LineEdit Field(string placeholder) => game.All<LineEdit>(screen).Single(e => e.PlaceholderText == placeholder);
         var body = game.All<TextEdit>(screen).Single();
 
+        var picker = game.All<Segmented>(screen).Single();
         game.Press(screen, UiStrings.WriteNoteBtn);
+        game.All<Button>(picker).Single(b => b.Text == UiStrings.CatRecipe).ButtonPressed = true;
+        game.Press(screen, UiStrings.WriteNoteBtn);
+        game.Press(screen, UiStrings.WriteNoteBtn); // closed and opened again: the tab's category, alone
+        Assert.Equal([UiStrings.CatKnowledge], game.All<Button>(picker).Where(b => b.ButtonPressed).Select(b => b.Text));
         body.Text = "Sefa keeps the harbor book.";
         game.Press(screen, UiStrings.SaveNote);
         Assert.Empty(notes);

@@ -20,6 +20,7 @@ public sealed class SettingsScreenTests : IDisposable
     {
         System.Environment.SetEnvironmentVariable("PATH", _path);
         System.Environment.SetEnvironmentVariable("LORROTIA_CONTENT", null);
+        System.Environment.SetEnvironmentVariable("LORROTIA_SETTINGS", null);
         PlayerSettings.Update(s => { s.Storyteller = s.Helper = "claude"; s.StorytellerModel = "sonnet"; s.HelperModel = "haiku"; s.TextScale = 1; s.ReduceMotion = false; });
     }
 
@@ -133,6 +134,10 @@ public sealed class SettingsScreenTests : IDisposable
         Assert.Equal(1.12f, PlayerSettings.Current.TextScale);
         Assert.Equal(30, Title().GetThemeFontSize("font_size"));
         Assert.True(game.All<Button>(Settings(game)).Single(b => b.Text == UiStrings.SizeLarger).ButtonPressed);
+
+        System.Environment.SetEnvironmentVariable("LORROTIA_SETTINGS", game.Home); // a folder: the settings can't be written there
+        Pick(game, UiStrings.TextSizeLabel, UiStrings.SizeNormal);
+        Assert.Equal(27, Title().GetThemeFontSize("font_size"));
     }
 
     [Fact]

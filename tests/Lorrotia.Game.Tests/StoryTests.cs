@@ -46,6 +46,22 @@ public class StoryTests
     }
 
     [Fact]
+    public void A_wheel_notch_glides_the_story_up_by_one_step()
+    {
+        using var game = new RunningGame();
+        game.Type("I wait");
+        game.Frames(60);
+        var scroll = game.All<SmoothScroll>(game.All<StoryScreen>().Single()).Single();
+        int bottom = scroll.ScrollVertical;
+
+        scroll._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp, Pressed = true });
+        scroll._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp }); // the notch's release
+        game.Frames(60);
+
+        Assert.InRange(scroll.ScrollVertical, bottom - SmoothScroll.WheelStep, bottom - SmoothScroll.WheelStep + 6); // eased to within a few pixels
+    }
+
+    [Fact]
     public void A_narration_naming_pack_art_shows_the_picture()
     {
         using var game = new RunningGame();

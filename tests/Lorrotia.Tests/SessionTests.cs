@@ -146,13 +146,33 @@ public class SessionTests
     {
         using var session = Open(TempSave(), BrainSettings.For(Providers.Offline));
         string english = session.World.Player.Description;
+        session.World.Journal.Add(0, EntryKind.Player, "I walk down to the quay.");
 
         await session.SetLanguageAsync(GameLanguage.SimplifiedChinese);
         Assert.Equal("荆痕港", session.World.Name);
         Assert.True(Loc.HasCjk(session.World.Player.Description));
+        Assert.Equal("I walk down to the quay.", session.World.Journal.Entries[^1].Text); // left for a real translator, not half swapped
 
         await session.SetLanguageAsync(GameLanguage.English);
         Assert.Equal("Thornwake", session.World.Name);
         Assert.Equal(english, session.World.Player.Description);
+    }
+
+    [Fact]
+    public void Restoring_the_oldest_backup_of_a_full_history_brings_it_back()
+    {
+        string save = TempSave();
+        for (int i = 0; i < SaveSlot.DefaultMaxBackups; i++)
+        {
+            WorldJson.Save(WorldState.CreateCustom($"Backdrop {i}."), save);
+            SaveSlot.BackupOnOpen(save);
+            Thread.Sleep(5);
+        }
+        WorldJson.Save(WorldState.CreateCustom("The newest backdrop."), save);
+
+        SaveSlot.RestoreBackup(SaveSlot.ListBackups(save)[0], save);
+
+        Assert.Equal("Backdrop 0.", WorldJson.Load(save).Backdrop);
+        Assert.Equal(SaveSlot.DefaultMaxBackups, SaveSlot.ListBackups(save).Count);
     }
 }

@@ -73,9 +73,9 @@ public sealed class PlayerSettings
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             System.IO.File.WriteAllText(path, JsonSerializer.Serialize(Current, Json));
         }
-        // Expected: the user:// directory is broken, or a dev's saves/ path has gone away.
+        // Expected: the user:// directory is broken or read-only, or a dev's saves/ path has gone away.
         // The session still works in memory either way.
-        catch (System.IO.IOException e) { GD.PushWarning($"[lorrotia] could not save settings: {e.Message}"); }
+        catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException) { GD.PushWarning($"[lorrotia] could not save settings: {e.Message}"); }
         Changed?.Invoke();
     }
 
@@ -101,7 +101,7 @@ public sealed class PlayerSettings
             return loaded;
         }
         // A corrupt or unreadable file is reported, and the defaults are used instead.
-        catch (System.Exception e) when (e is System.IO.IOException or JsonException)
+        catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException or JsonException)
         {
             GD.PushWarning($"[lorrotia] settings file unreadable, using defaults: {e.Message}");
             var loaded = new PlayerSettings();

@@ -38,7 +38,7 @@ public partial class Segmented : HBoxContainer
     {
         if (_choices.TryGetValue(value, out var button))
         {
-            button.SetPressedNoSignal(true);
+            foreach (var choice in _choices.Values) choice.SetPressedNoSignal(choice == button);
             Value = value;
         }
         return this;

@@ -177,10 +177,10 @@ public static class WorldLocalizer
                     脚下地面湿软松动。你的靴底踩出印子，很快渗满积水。（离线叙事模式：切换至真实 AI 即可获得完整动态剧情。）
                     """;
 
-            if (text.StartsWith("I ", StringComparison.OrdinalIgnoreCase))
+            if (text.StartsWith("I ", StringComparison.OrdinalIgnoreCase) && !Loc.HasLatinWords(text[2..]))
                 return "我" + text[2..];
 
-            if (text.StartsWith("You ", StringComparison.OrdinalIgnoreCase))
+            if (text.StartsWith("You ", StringComparison.OrdinalIgnoreCase) && !Loc.HasLatinWords(text[4..]))
                 return "你" + text[4..];
         }
         else

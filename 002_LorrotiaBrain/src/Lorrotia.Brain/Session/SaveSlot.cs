@@ -263,10 +263,10 @@ public static class SaveSlot
         if (!File.Exists(backupPath))
             throw new FileNotFoundException($"Backup not found: {backupPath}", backupPath);
 
+        var state = WorldJson.Load(backupPath);   // read first: the snapshot below may prune this very backup
         if (File.Exists(savePath))
             BackupOnOpen(savePath);   // explicit snapshot before overwrite (defaults to DefaultMaxBackups)
 
-        var state = WorldJson.Load(backupPath);
         WorldJson.Save(state, savePath);
     }
 

@@ -66,7 +66,7 @@ public partial class SmoothScroll : ScrollContainer
             return;
         }
         if (e is InputEventPanGesture or InputEventMouseButton
-                { ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown })
+                { Pressed: true, ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown })
         {
             _target = -1f; // inertial pan owns the motion now
             CallDeferred(nameof(UpdateStick));
