@@ -32,7 +32,7 @@ return tree.ExitCode;
 /// <summary>The engine's part: the project's autoloads under a 1600x900 root window, and typed lines as keys.</summary>
 public static class Host
 {
-    /// <summary>Reads 001_UI/project.godot and adds its autoloads, in order, under a new tree's root.</summary>
+    /// <summary>Reads src/Lorrotia.Game/project.godot and adds its autoloads, in order, under a new tree's root.</summary>
     public static SceneTree Boot(string[] userArgs)
     {
         OS.CmdlineUserArgs = userArgs;
@@ -54,12 +54,12 @@ public static class Host
         return tree;
     }
 
-    // 001_UI, found by walking up from the host's build folder.
+    // src/Lorrotia.Game, found by walking up from the host's build folder.
     static string FindUi(string start)
     {
         for (var dir = new DirectoryInfo(start); dir is not null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "001_UI"))) return Path.Combine(dir.FullName, "001_UI");
-        throw new DirectoryNotFoundException($"No 001_UI above {start}");
+            if (Directory.Exists(Path.Combine(dir.FullName, "src", "Lorrotia.Game"))) return Path.Combine(dir.FullName, "src", "Lorrotia.Game");
+        throw new DirectoryNotFoundException($"No src/Lorrotia.Game above {start}");
     }
     
     // The [autoload] section's Name="*res://path/File.cs" lines, in order.
