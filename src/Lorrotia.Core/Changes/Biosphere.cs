@@ -56,7 +56,7 @@ public sealed record ManageClue : WorldChange {
                 RevealedHow = RevealedHow.Trim()
             };
             world.Spine.Clues.Add(clue);
-            while (world.Spine.Clues.Count > 20) {
+            while (world.Spine.Clues.Count > WorldSpine.MaxClues) {
                 var drop = world.Spine.Clues.FirstOrDefault(c => c.Revealed) ?? world.Spine.Clues[0];
                 world.Spine.Clues.Remove(drop);
             }
@@ -89,8 +89,7 @@ public sealed record RecordButterfly : WorldChange {
     public bool? PaidOff { get; init; }
 
     public override ChangeOutcome ApplyTo(WorldState world) {
-        var tokenRaw = Id.Length > 0 ? Id : Cause + "_" + Effect;
-        var id = Lookup.Slug(tokenRaw);
+        var id = Lookup.Slug(Id.Length > 0 ? Id : Cause + "_" + Effect);
         if (id.Length == 0) return ChangeOutcome.Rejected("Butterfly link needs an id, cause, or effect.");
 
         var existing = world.Spine.CausalLedger.FirstOrDefault(c => c.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
@@ -105,7 +104,7 @@ public sealed record RecordButterfly : WorldChange {
                 PendingPayoff = PendingPayoff.Trim(),
                 PaidOff = PaidOff ?? false
             });
-            while (world.Spine.CausalLedger.Count > 25) {
+            while (world.Spine.CausalLedger.Count > WorldSpine.MaxCausalLinks) {
                 var drop = world.Spine.CausalLedger.FirstOrDefault(l => l.PaidOff) ?? world.Spine.CausalLedger[0];
                 world.Spine.CausalLedger.Remove(drop);
             }

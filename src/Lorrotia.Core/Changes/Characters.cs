@@ -38,7 +38,7 @@ public sealed record UpdateRelationship : WorldChange {
       Lookup.AddDistinctCapped(character.KnownFacts, AddKnownFact, MaxKnownFacts);
     if (!string.IsNullOrWhiteSpace(Memory)) {
       character.Memories.Add(Memory.Trim());
-      if (character.Memories.Count > 30) character.Memories.RemoveAt(0);
+      if (character.Memories.Count > Remember.MaxMemories) character.Memories.RemoveAt(0);
     }
     return ChangeOutcome.Hidden($"Updated relationship with {character.Name}.");
   }

@@ -1,5 +1,4 @@
-using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
+using System.ComponentModel;
 using Lorrotia.Core.World;
 
 namespace Lorrotia.Core.Changes;
@@ -7,16 +6,16 @@ namespace Lorrotia.Core.Changes;
 /// <summary>The campaign's inciting event / end-state sketch. Models emit this once, at genesis.</summary>
 public sealed record SetSpine : WorldChange
 {
-    [JsonPropertyDescription("What the world is generally about: the major summons, transformation, disaster, reality fracture, shortage, migration, war-brewing, corruption, etc. Make it general enough for nations, cities, crime, folklore, and ordinary daily life. 1-3 sentences.")]
+    [Description("What the world is generally about: the major summons, transformation, disaster, reality fracture, shortage, migration, war-brewing, corruption, etc. Make it general enough for nations, cities, crime, folklore, and ordinary daily life. 1-3 sentences.")]
     public string CentralCrisis { get; init; } = "";
 
-    [JsonPropertyDescription("Where is the player in relation to this? Do not spotlight them; use this for background pressure, consequences, and ordinary-life contact rather than making them the protagonist.")]
+    [Description("Where is the player in relation to this? Do not spotlight them; use this for background pressure, consequences, and ordinary-life contact rather than making them the protagonist.")]
     public string PlayerAnchor { get; init; } = "";
 
-    [JsonPropertyDescription("Durable facts about the setting's baseline reality: energy sources, magic type, government, technology, social order. e.g. {\"twilightBehavior\": \"squids bloom from sky breaks\"}")]
+    [Description("Durable facts about the setting's baseline reality: energy sources, magic type, government, technology, social order. e.g. {\"twilightBehavior\": \"squids bloom from sky breaks\"}")]
     public Dictionary<string, string> Environment { get; init; } = [];
 
-    [JsonPropertyDescription("The numbered, named plotlines of the plan (3-6 total from genesis), INCLUDING the earliest lead-up.")]
+    [Description("The numbered, named plotlines of the plan (3-6 total from genesis), INCLUDING the earliest lead-up.")]
     public List<FrontSeed> Fronts { get; init; } = [];
 
     public override ChangeOutcome ApplyTo(WorldState world)
@@ -76,19 +75,19 @@ public sealed record SetSpine : WorldChange
 /// <summary>Advance a front because player action, time, or GM machinery exposed movement along its pressure line.</summary>
 public sealed record AdvanceFront : WorldChange
 {
-    [JsonPropertyDescription("Which front moved (by its title or id).")]
+    [Description("Which front moved (by its title or id).")]
     public required string Front { get; init; }
 
-    [JsonPropertyDescription("Optional context for continuity, e.g. 'player may have stopped it — consequences unfolding'.")]
+    [Description("Optional context for continuity, e.g. 'player may have stopped it — consequences unfolding'.")]
     public string Note { get; init; } = "";
 
-    [JsonPropertyDescription("Optional new portent discovered on the way: a fresher concrete sign of the front.")]
+    [Description("Optional new portent discovered on the way: a fresher concrete sign of the front.")]
     public string NewPortent { get; init; } = "";
 
-    [JsonPropertyDescription("Optional durable fact revealed by this movement. Example: ext/Hag/moving.")]
+    [Description("Optional durable fact revealed by this movement. Example: ext/Hag/moving.")]
     public string FactKey { get; init; } = "";
 
-    [JsonPropertyDescription("Optional value paired with factKey, or a shorter note value when no factKey is supplied. Example: true.")]
+    [Description("Optional value paired with factKey, or a shorter note value when no factKey is supplied. Example: true.")]
     public string FactValue { get; init; } = "";
 
     public override ChangeOutcome ApplyTo(WorldState world)
@@ -116,31 +115,31 @@ public sealed record AdvanceFront : WorldChange
 /// <summary>Transform or culminate a front and install an organic successor. This is the only sanctioned front-closer.</summary>
 public sealed record PivotFront : WorldChange
 {
-    [JsonPropertyDescription("Which front is pivoting (by its title or id).")]
+    [Description("Which front is pivoting (by its title or id).")]
     public required string Front { get; init; }
 
-    [JsonPropertyDescription("Outcome of the front: 'transformed' (it became something else — successor implied) or 'culminated'.")]
+    [Description("Outcome of the front: 'transformed' (it became something else — successor implied) or 'culminated'.")]
     public FrontStatus OutcomeStatus { get; init; } = FrontStatus.Transformed;
 
-    [JsonPropertyDescription("What became of it: the durable world fact this left behind. e.g. 'The ancient sealing failed — the city dreams now'.")]
+    [Description("What became of it: the durable world fact this left behind. e.g. 'The ancient sealing failed — the city dreams now'.")]
     public required string FalloutFact { get; init; }
 
-    [JsonPropertyDescription("Id to give the successor front (required for 'transformed', since that implies a successor).")]
+    [Description("Id to give the successor front (required for 'transformed', since that implies a successor).")]
     public string SuccessorId { get; init; } = "";
 
-    [JsonPropertyDescription("Organic successor front title. Required whenever a front resolves.")]
+    [Description("Organic successor front title. Required whenever a front resolves.")]
     public required string SuccessorTitle { get; init; }
 
-    [JsonPropertyDescription("Impulse of the successor front.")]
+    [Description("Impulse of the successor front.")]
     public string SuccessorImpulse { get; init; } = "";
 
-    [JsonPropertyDescription("Portents of the successor front (2-5).")]
+    [Description("Portents of the successor front (2-5).")]
     public List<string> SuccessorPortents { get; init; } = [];
 
-    [JsonPropertyDescription("Impending doom of the successor front — it automatically becomes the new oldest active front if this is the longest-running one.")]
+    [Description("Impending doom of the successor front — it automatically becomes the new oldest active front if this is the longest-running one.")]
     public string SuccessorDoom { get; init; } = "";
 
-    [JsonPropertyDescription("The pivot_rule of the successor front.")]
+    [Description("The pivot_rule of the successor front.")]
     public string SuccessorPivotRule { get; init; } = "";
 
     public override ChangeOutcome ApplyTo(WorldState world)
@@ -158,7 +157,7 @@ public sealed record PivotFront : WorldChange
         if (successorId.Length == 0 || successorId == front.Id) return ChangeOutcome.Rejected("Successor front needs a distinct valid id.");
         var activeCount = world.Spine.ActiveFronts.Count();
         var existingSuccessor = world.Spine.FindFront(successorId);
-        if (existingSuccessor is not null && existingSuccessor.Status == FrontStatus.Active && activeCount - 1 < 2)
+        if (existingSuccessor is not null && existingSuccessor.Status == FrontStatus.Active && activeCount - 1 < WorldSpine.MinActiveFronts)
             return ChangeOutcome.Rejected("Anti-fizzle rule: cannot drop active fronts below 2.");
 
         front.Status = OutcomeStatus;

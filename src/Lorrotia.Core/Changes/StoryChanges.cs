@@ -30,7 +30,7 @@ public sealed record Discover : WorldChange
         {
             world.Known.MarkPersonRumored(person.Id);
             if (!string.IsNullOrWhiteSpace(KnownFact))
-                Lookup.AddDistinctCapped(person.KnownFacts, KnownFact, 20);
+                Lookup.AddDistinctCapped(person.KnownFacts, KnownFact, UpdateRelationship.MaxKnownFacts);
         }
         if (place != null)
             world.Known.MarkPlaceRumored(place.Id);
@@ -96,7 +96,7 @@ public sealed record UpdateThread : WorldChange
 /// </summary>
 public sealed record AdvanceTime : WorldChange
 {
-    public const int MaxMinutes = 24 * 60 * 7;
+    public const int MaxMinutes = GameClock.MinutesPerDay * 7;
 
     public required int Minutes { get; init; }
 

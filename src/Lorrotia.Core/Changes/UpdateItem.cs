@@ -29,8 +29,8 @@ namespace Lorrotia.Core.Changes
                 !who.Inventory.Update(Item, NewName, Description, Kind, Equipped, Condition, Notes))
                 return ChangeOutcome.Rejected(who.Name + " has no '" + Item + "'.");
 
-            string now = string.IsNullOrWhiteSpace(NewName) ? Item.Trim() : NewName.Trim();
-            return ChangeOutcome.Hidden($"Updated {now} for {who.Name}.");
+            string itemName = string.IsNullOrWhiteSpace(NewName) ? Item.Trim() : NewName.Trim();
+            return ChangeOutcome.Hidden($"Updated {itemName} for {who.Name}.");
         }
     }
 

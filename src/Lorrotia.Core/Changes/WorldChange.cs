@@ -111,7 +111,6 @@ internal static class Lookup {
             if (char.IsLetterOrDigit(ch)) buffer.Add(ch);
             else if (ch is ' ' or '-' or '_') buffer.Add('_');
         }
-        var joined = string.Join('_', new string(buffer.ToArray()).Split('_', StringSplitOptions.RemoveEmptyEntries));
-        return joined;
+        return string.Join('_', new string(buffer.ToArray()).Split('_', StringSplitOptions.RemoveEmptyEntries));
     }
 }

@@ -43,9 +43,9 @@ public static class Abilities
         if (Loc.TryResolveChineseAbility(trimmed, out ability)) return true;
         foreach (var candidate in Enum.GetValues<Ability>())
         {
-            var name2 = candidate.ToString();
-            if (name2.Equals(trimmed, StringComparison.OrdinalIgnoreCase)
-                || (trimmed.Length >= 3 && name2[..3].Equals(trimmed, StringComparison.OrdinalIgnoreCase)))
+            var abilityName = candidate.ToString();
+            if (abilityName.Equals(trimmed, StringComparison.OrdinalIgnoreCase)
+                || (trimmed.Length >= 3 && abilityName[..3].Equals(trimmed, StringComparison.OrdinalIgnoreCase)))
             {
                 ability = candidate;
                 return true;

@@ -55,8 +55,8 @@ public sealed class Journal
     /// <summary>The most recent entries, optionally only certain kinds, oldest first.</summary>
     public IEnumerable<JournalEntry> Last(int count, params EntryKind[] kinds)
     {
-        IEnumerable<JournalEntry> e = kinds.Length == 0 ? Entries : Entries.Where(e => kinds.Contains(e.Kind));
-        return e.TakeLast(count);
+        IEnumerable<JournalEntry> matching = kinds.Length == 0 ? Entries : Entries.Where(e => kinds.Contains(e.Kind));
+        return matching.TakeLast(count);
     }
 
     /// <summary>Entries from a sequence number onward, with their numbers — thread rendering's window.</summary>
