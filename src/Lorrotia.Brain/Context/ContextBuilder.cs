@@ -231,9 +231,9 @@ public sealed class ContextBuilder
     private void AppendSheet(StringBuilder sb, Character c, bool includeSecrets, bool isPlayer)
     {
         var zh = Core.Localization.Loc.IsChinese;
-        var kinship = string.Join(zh ? "、" : ", ",
+        var identity = string.Join(zh ? "、" : ", ",
     new[] { c.Ancestry, c.Background, c.Class }.Where(s => s.Length > 0));
-        sb.AppendLine(zh ? $"{c.Name} [{c.Id}] — {kinship}，{c.Level}级。{c.Description}" : $"{c.Name} [{c.Id}] — {kinship}, level {c.Level}. {c.Description}");
+        sb.AppendLine(zh ? $"{c.Name} [{c.Id}] — {identity}，{c.Level}级。{c.Description}" : $"{c.Name} [{c.Id}] — {identity}, level {c.Level}. {c.Description}");
 
         var abilities = string.Join(" ", c.Abilities.Select(a => a.Key.ToString()[..3].ToUpperInvariant() + " " + a.Value));
         sb.AppendLine((zh ? "属性：" : "Abilities: ") + abilities);
@@ -402,7 +402,7 @@ public sealed class ContextBuilder
             }
             sb.AppendLine();
         }
-        if (spine.TurnsSinceShift >= 4)
+        if (spine.TurnsSinceShift >= WorldSpine.StallThresholdTurns)
         {
             // Firm anti-fizzle directive, surfaced when the story has been slow.
             sb.AppendLine(zh ? "# 反停滞升级指令" : "# ANTI-STALL ESCALATION REQUIRED");

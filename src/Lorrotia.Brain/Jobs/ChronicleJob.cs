@@ -47,7 +47,7 @@ public sealed class ChronicleJob : IBackgroundJob
 
         prompt.AppendLine(zh ? "# 待重述书页（起始）" : "# PAGES TO RETELL (begin)");
         foreach ((int seq, JournalEntry entry) in journal.From(range.Value.first)
-                     .TakeWhile(e => e.Item1 <= range.Value.last))
+                     .TakeWhile(e => e.Seq <= range.Value.last))
         {
             if (entry.Kind == EntryKind.Player)
                 prompt.AppendLine($"> {entry.Text}").AppendLine();

@@ -165,8 +165,7 @@ public sealed class JobScheduler : IDisposable
             }
             else
             {
-                Task previousCheck = _enableCheck;
-                _enableCheck = CheckDueAfterEnableAsync(previousCheck);
+                _enableCheck = CheckDueAfterEnableAsync(_enableCheck);
             }
         }
         if (!enabled) Changed?.Invoke();

@@ -70,8 +70,8 @@ public sealed class NotesJob : IBackgroundJob
             }).AppendLine();
         }
 
-        var fence = turn.ToString();
-        sb.AppendLine(fence.Length > MaxTurnChars ? fence[^MaxTurnChars..] : fence);
+        var turnText = turn.ToString();
+        sb.AppendLine(turnText.Length > MaxTurnChars ? turnText[^MaxTurnChars..] : turnText);
         sb.AppendLine(c.Pack.Prompt("jobs/notes"));
 
         return new JobPrompt(sb.ToString(), null, world.Journal.LastSeq, world.Clock.TotalMinutes);

@@ -35,8 +35,8 @@ public sealed class WorldPulseJob : IBackgroundJob
         var s = c.Pack.JobSettings<Settings>(Id);
         long elapsed = c.World.Clock.TotalMinutes - c.Memory.LastMinute;
         bool cadence = c.Memory.TurnsSince >= s.EveryTurns && elapsed >= s.MinMinutes;
-        bool moved = c.World.Spine.TurnsSinceShift >= 4 && c.Memory.TurnsSince >= 1;
-        return cadence || moved;
+        bool stalled = c.World.Spine.TurnsSinceShift >= WorldSpine.StallThresholdTurns && c.Memory.TurnsSince >= 1;
+        return cadence || stalled;
     }
 
     public JobPrompt Prepare(JobContext c)

@@ -226,9 +226,8 @@ public static class WorldLocalizer
             AddStr($"ch:{idx}:syn", ch.Synopsis, s => world.Chronicle.Chapters[idx] = world.Chronicle.Chapters[idx] with { Synopsis = s });
         }
 
-        foreach (var note in world.Notes)
+        foreach (var n in world.Notes)
         {
-            var n = note;
             AddStr($"n:{n.Id}:title", n.Title, s => n.Title = s);
             AddStr($"n:{n.Id}:text", n.Text, s => n.Text = s);
             for (var i = 0; i < n.Ingredients.Count; i++)
@@ -244,9 +243,8 @@ public static class WorldLocalizer
             }
         }
 
-        foreach (var character in world.Characters.Values)
+        foreach (var c in world.Characters.Values)
         {
-            var c = character;
             AddStr($"c:{c.Id}:name", c.Name, s => c.Name = s);
             AddStr($"c:{c.Id}:anc", c.Ancestry, s => c.Ancestry = s);
             AddStr($"c:{c.Id}:bg", c.Background, s => c.Background = s);
@@ -273,31 +271,27 @@ public static class WorldLocalizer
             }
         }
 
-        foreach (var location in world.Locations.Values)
+        foreach (var l in world.Locations.Values)
         {
-            var l = location;
             AddStr($"l:{l.Id}:name", l.Name, s => l.Name = s);
             AddStr($"l:{l.Id}:desc", l.Description, s => l.Description = s);
             CollectList(items, l.Features, $"l:{l.Id}:feat", needs: v => NeedsTranslation(v, target));
             CollectList(items, l.StateNotes, $"l:{l.Id}:state", needs: v => NeedsTranslation(v, target));
-            foreach (var key in l.ExitNotes.Keys.ToList())
+            foreach (var exitKey in l.ExitNotes.Keys.ToList())
             {
-                var exitKey = key;
                 if (NeedsTranslation(l.ExitNotes[exitKey], target))
                     items.Add(new TranslationItem($"l:{l.Id}:exit:{exitKey}", l.ExitNotes[exitKey], s => l.ExitNotes[exitKey] = s));
             }
         }
 
-        foreach (var factKey in world.Facts.Keys.ToList())
+        foreach (var k in world.Facts.Keys.ToList())
         {
-            var k = factKey;
             if (NeedsTranslation(world.Facts[k], target))
                 items.Add(new TranslationItem($"f:{k}", world.Facts[k], s => world.Facts[k] = s));
         }
 
-        foreach (var thread in world.Threads)
+        foreach (var t in world.Threads)
         {
-            var t = thread;
             AddStr($"t:{t.Id}:title", t.Title, s => t.Title = s);
             CollectList(items, t.Notes, $"t:{t.Id}:note", needs: v => NeedsTranslation(v, target));
         }
@@ -305,16 +299,14 @@ public static class WorldLocalizer
         var spine = world.Spine;
         AddStr("sp:crisis", spine.CentralCrisis, s => spine.CentralCrisis = s);
         AddStr("sp:anchor", spine.PlayerAnchor, s => spine.PlayerAnchor = s);
-        foreach (var key in spine.Environment.Keys.ToList())
+        foreach (var k in spine.Environment.Keys.ToList())
         {
-            var k = key;
             if (NeedsTranslation(spine.Environment[k], target))
                 items.Add(new TranslationItem($"sp:env:{k}", spine.Environment[k], s => spine.Environment[k] = s));
         }
 
-        foreach (var front in spine.Fronts)
+        foreach (var f in spine.Fronts)
         {
-            var f = front;
             AddStr($"sp:fr:{f.Id}:title", f.Title, s => f.Title = s);
             AddStr($"sp:fr:{f.Id}:imp", f.Impulse, s => f.Impulse = s);
             CollectList(items, f.Portents, $"sp:fr:{f.Id}:port", needs: v => NeedsTranslation(v, target));
@@ -322,17 +314,15 @@ public static class WorldLocalizer
             AddStr($"sp:fr:{f.Id}:piv", f.PivotRule, s => f.PivotRule = s);
         }
 
-        foreach (var clue in spine.Clues)
+        foreach (var cl in spine.Clues)
         {
-            var cl = clue;
             AddStr($"sp:cl:{cl.Id}:truth", cl.Truth, s => cl.Truth = s);
             CollectList(items, cl.SurfaceHints, $"sp:cl:{cl.Id}:hint", needs: v => NeedsTranslation(v, target));
             AddStr($"sp:cl:{cl.Id}:how", cl.RevealedHow, s => cl.RevealedHow = s);
         }
 
-        foreach (var link in spine.CausalLedger)
+        foreach (var lk in spine.CausalLedger)
         {
-            var lk = link;
             AddStr($"sp:cau:{lk.Id}:cause", lk.Cause, s => lk.Cause = s);
             AddStr($"sp:cau:{lk.Id}:eff", lk.Effect, s => lk.Effect = s);
             AddStr($"sp:cau:{lk.Id}:pay", lk.PendingPayoff, s => lk.PendingPayoff = s);

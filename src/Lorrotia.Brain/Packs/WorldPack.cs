@@ -63,17 +63,17 @@ public sealed class WorldPack
         var manifestPath = Path.Combine(folder, ManifestFile);
         if (!File.Exists(manifestPath))
             throw new DirectoryNotFoundException($"No world pack '{id}' (expected {manifestPath}). Packs: {string.Join(", ", content.PackIds())}");
-        var den = JsonSerializer.Deserialize<PackManifest>(File.ReadAllText(manifestPath), WorldJson.Options)
+        var manifestEn = JsonSerializer.Deserialize<PackManifest>(File.ReadAllText(manifestPath), WorldJson.Options)
                   ?? throw new InvalidDataException($"{manifestPath} is empty.");
-        if (den.Id.Length == 0) den = den with { Id = id };                     // folder name is the identity
-        PackManifest? zhMani = null;
+        if (manifestEn.Id.Length == 0) manifestEn = manifestEn with { Id = id };                     // folder name is the identity
+        PackManifest? manifestZh = null;
         var zhManifestPath = Path.Combine(folder, ManifestZhFile);
         if (File.Exists(zhManifestPath))
         {
-            zhMani = JsonSerializer.Deserialize<PackManifest>(File.ReadAllText(zhManifestPath), WorldJson.Options);
-            if (zhMani is not null && zhMani.Id.Length == 0) zhMani = zhMani with { Id = den.Id };
+            manifestZh = JsonSerializer.Deserialize<PackManifest>(File.ReadAllText(zhManifestPath), WorldJson.Options);
+            if (manifestZh is not null && manifestZh.Id.Length == 0) manifestZh = manifestZh with { Id = manifestEn.Id };
         }
-        return new WorldPack(content, folder, den, zhMani);
+        return new WorldPack(content, folder, manifestEn, manifestZh);
     }
 
     /// <summary>Parse the pack's starting world (world.json) into a fresh state.</summary>

@@ -4,7 +4,7 @@ using Lorrotia.Core.Localization;
 namespace Lorrotia.Brain.Prompts;
 
 /// <summary>
-/// The content splits in two (Ch34): <b>core</b> — one copy for every
+/// The content splits in two: <b>core</b> — one copy for every
 /// world — holds the prompts and the tone; <b>worlds</b> holds the packs,
 /// what varies per story. A caller reading from here sees only the on-disk
 /// layout.
@@ -20,7 +20,7 @@ public sealed class ContentLibrary
     public string CoreDir => Path.Combine(Root, "core");
     public string WorldsDir => Path.Combine(Root, "worlds");
 
-    /// <summary>The compendium under reference/ — what a reference prompt draws on (Ch9).</summary>
+    /// <summary>The compendium under reference/ — what a reference prompt draws on.</summary>
     public ReferenceCompendium Reference { get; }
 
     public ContentLibrary(string root)
@@ -35,7 +35,7 @@ public sealed class ContentLibrary
     /// <summary>Ids of the packs on disk: folders that carry a pack.json.</summary>
     public IReadOnlyList<string> PackIds() => Directory.Exists(WorldsDir)
         ? Directory.GetDirectories(WorldsDir)
-            .Where(d => File.Exists(Path.Combine(d, "pack.json")))
+            .Where(d => File.Exists(Path.Combine(d, WorldPack.ManifestFile)))
             .Select(Path.GetFileName)
             .OfType<string>()
             .Order()

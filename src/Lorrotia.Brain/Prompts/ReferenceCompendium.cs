@@ -155,7 +155,7 @@ public sealed class ReferenceCompendium
             Add("poisons-diseases-curses");
         if (world.Spine.TurnsSinceShift >= 2 || world.Spine.Clues.Any(c => !c.Revealed))
             Add("spiral-lore-clues");
-        if (world.Spine.TurnsSinceShift >= 4)
+        if (world.Spine.TurnsSinceShift >= WorldSpine.StallThresholdTurns)
             Add("gm-moves-pacing");
 
         return picked;

@@ -21,24 +21,24 @@ namespace Lorrotia.Brain.Protocol;
 ///
 /// Two shapes are read as JSON because JSON is the natural form for them, and
 /// their validation lives here exactly as it would: an action without a label
-/// is dropped and a blank command falls back to the label (Ch10); a check whose
-/// difficulty is outside the declared table is dropped, not repaired (Ch13).
+/// is dropped and a blank command falls back to the label; a check whose
+/// difficulty is outside the declared table is dropped, not repaired.
 /// </summary>
 public static class ReplyParser
 {
-    /// <summary>Ch14: at most this many checks per beat.</summary>
+    /// <summary>At most this many checks per beat.</summary>
     public const int MaxChecks = 3;
 
-    /// <summary>Ch9: at most this many retained references per decision.</summary>
+    /// <summary>At most this many retained references per decision.</summary>
     public const int MaxRefs = 3;
 
-    /// <summary>Ch10: at most this many offered actions per action set.</summary>
+    /// <summary>At most this many offered actions per action set.</summary>
     public const int MaxActions = 6;
 
-    /// <summary>Ch6: at most this many notes per reconcile pass.</summary>
+    /// <summary>At most this many notes per reconcile pass.</summary>
     public const int MaxNotes = 5;
 
-    /// <summary>Prompt 2's first reply.</summary>
+    /// <summary>The intent, a turn's first reply.</summary>
     public static IntentReply ParseIntent(string raw)
     {
         if (!TryReadObject(raw, out var root))
@@ -47,7 +47,7 @@ public static class ReplyParser
         var checks = new List<CheckRequest>();
         if (root.TryGetProperty("checks", out var arr) && arr.ValueKind == JsonValueKind.Array)
             foreach (var element in arr.EnumerateArray().Take(MaxChecks))
-                // Ch13: a difficulty the hub invented is dropped, not repaired.
+                // A difficulty the hub invented is dropped, not repaired.
                 if (TryDeserialize<CheckRequest>(element, out var check)
                     && check.Dc is >= 1 and <= 40)
                     checks.Add(check);
@@ -66,11 +66,11 @@ public static class ReplyParser
             Checks = checks,
             Refs = refs,
             Minutes = root.TryGetProperty("minutes", out var m) && m.TryGetInt32(out var minutes)
-                ? Math.Clamp(minutes, 0, 60 * 24 * 7) : 5,
+                ? Math.Clamp(minutes, 0, AdvanceTime.MaxMinutes) : 5,
         };
     }
 
-    /// <summary>Prompt 3's reply: narration, changes, and the next actions.</summary>
+    /// <summary>The narration reply: narration, changes, and the next actions.</summary>
     public static NarrationReply ParseNarration(string raw)
     {
         if (!TryReadObject(raw, out var root))
@@ -85,7 +85,7 @@ public static class ReplyParser
             {
                 var label = GetString(element, "label");
                 var command = GetString(element, "command");
-                // Ch10: an action whose command is absent or blank plays its
+                // An action whose command is absent or blank plays its
                 // label instead, so no button is drawn with nothing behind it.
                 if (label.Length > 0)
                     actions.Add(new ActionOption(label, command is { Length: > 0 } ? command : label, null, true));
@@ -99,14 +99,14 @@ public static class ReplyParser
         return new NarrationReply
         {
             Narration = narration,
-            Image = image.Length > 0 ? image : null,   // Ch31: absent when scarce
+            Image = image.Length > 0 ? image : null,   // absent when scarce
             Changes = changes,
-            Actions = actions,     // Ch10: may be empty; the renderer sees
+            Actions = actions,     // may be empty; the renderer sees
             Problems = problems,   // plainly that there are no actions.
         };
     }
 
-    /// <summary>Prompt 5's reply; null when it carries no chapter.</summary>
+    /// <summary>The chronicle's reply; null when it carries no chapter.</summary>
     public static ChapterReply? ParseChapter(string raw)
     {
         if (!TryReadObject(raw, out var root)) return null;
@@ -117,7 +117,7 @@ public static class ReplyParser
             : new ChapterReply(title, GetString(root, "description"), synopsis);
     }
 
-    /// <summary>Reconcile pass 1's reply: changes and what it left out.</summary>
+    /// <summary>A job's reply: changes and what it left out.</summary>
     public static ChangesReply ParseChanges(string raw)
     {
         if (!TryReadObject(raw, out var root))
@@ -131,7 +131,7 @@ public static class ReplyParser
         };
     }
 
-    /// <summary>Reconcile pass 2's reply: notes, capped at five (Ch6).</summary>
+    /// <summary>The notes job's reply: notes, capped at five.</summary>
     public static ChangesReply ParseNotes(string raw)
     {
         if (!TryReadObject(raw, out var root))
@@ -147,9 +147,7 @@ public static class ReplyParser
     }
 
     /// <summary>
-    /// Prompt 6's reply: the refs paired with the sound names to use (Ch10).
-    /// Keys are refs, not render handles; values are whatever names the hub
-    /// returned, still subject to the caller's "did it invent one?" check.
+    /// The translation reply: each item's key paired with its translated text.
     /// </summary>
     public static Dictionary<string, string> ParseTranslationMap(string raw)
     {
@@ -166,7 +164,7 @@ public static class ReplyParser
     }
 
     /// <summary>
-    /// The narration, read out of a reply in progress (Ch27) — everything
+    /// The narration, read out of a reply in progress — everything
     /// after <c>"narration": "</c>, decoded, with the closing quote (and
     /// anything behind it) left out, because a reply still streaming has no
     /// closing quote yet and its <c>changes</c> mustn't apply before the beat

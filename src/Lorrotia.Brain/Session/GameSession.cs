@@ -123,9 +123,9 @@ public sealed class GameSession : IDisposable
         }
         var token = linked.Token;
 
-        // Step 1: sync version swap + offline map + AutoSave + Publish
+        // Sync version swap + offline map + AutoSave + Publish
         // under the main gate (atomic against other game turns).
-        List<(string Prompt, List<(string Local, string English)> Items)> batches;
+        List<(string Prompt, List<(string Key, string Text)> Items)> batches;
         IModelTransport transport;
         using (await _gate.EnterAsync(token))
         {
@@ -133,7 +133,7 @@ public sealed class GameSession : IDisposable
             WorldLocalizer.ApplyPackSwap(World, Pack, target);
             batches = WorldLocalizer.BuildBatches(World, _actions, Pack, target);
             transport = PickTranslationTransport();
-            if (batches.Count > 0 && transport.Name == "offline")
+            if (batches.Count > 0 && transport.Name == Providers.Offline)
             {
                 foreach (var (_, items) in batches)
                     WorldLocalizer.ApplyTranslations(
@@ -144,10 +144,10 @@ public sealed class GameSession : IDisposable
             AutoSave();
             Publish();
         }
-        if (batches.Count == 0 || transport.Name == "offline")
+        if (batches.Count == 0 || transport.Name == Providers.Offline)
             return;
 
-        // Step 2: real model translation, published as background work.
+        // Real model translation, published as background work.
         _translatingLabel = Loc.Pick(target, "Translating story & notes", "正在将故事与笔记译为简体中文");
         Swap(v => v with { Background = CurrentBackgroundView() });
         TranslationStatusChanged?.Invoke(target, true);
@@ -188,7 +188,7 @@ public sealed class GameSession : IDisposable
     public event Action<GameLanguage, bool>? TranslationStatusChanged;
 
     private IModelTransport PickTranslationTransport()
-        => _helperTransport is { Name: not "offline" } h ? h : _storytellerTransport;
+        => _helperTransport is { Name: not Providers.Offline } h ? h : _storytellerTransport;
 
     private BackgroundView CurrentBackgroundView()
     {

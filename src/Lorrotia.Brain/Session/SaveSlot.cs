@@ -16,8 +16,8 @@ public static class SaveSlot
     /// <summary>Explicit user data root from <c>LORROTIA_HOME</c>. Local development leaves this unset.</summary>
     public static string? HomeFromEnvironment()
     {
-        var file = Environment.GetEnvironmentVariable("LORROTIA_HOME");
-        return string.IsNullOrEmpty(file) ? null : Path.GetFullPath(file);
+        var home = Environment.GetEnvironmentVariable("LORROTIA_HOME");
+        return string.IsNullOrEmpty(home) ? null : Path.GetFullPath(home);
     }
 
     public static string? FromEnvironment()
@@ -62,8 +62,8 @@ public static class SaveSlot
             var world = WorldJson.Load(savePath);
             var ids = content.PackIds();
             var resolvedId = world.PackId.Length > 0 ? world.PackId
-                : ids.Contains("thornwake") ? "thornwake"
-                : packId ?? ids.FirstOrDefault() ?? "thornwake";
+                : ids.Contains(ContentLibrary.DefaultWorld) ? ContentLibrary.DefaultWorld
+                : packId ?? ids.FirstOrDefault() ?? ContentLibrary.DefaultWorld;
             var pack = content.Pack(resolvedId);
             upgrade = Upgrade(world, pack);
             if (upgrade.AnyChanges) WorldJson.Save(world, savePath);
@@ -163,8 +163,8 @@ public static class SaveSlot
             }
         }
 
-        foreach (var (id, name) in template.Facts)
-            if (saved.Facts.TryAdd(id, name)) addedFacts++;
+        foreach (var (key, value) in template.Facts)
+            if (saved.Facts.TryAdd(key, value)) addedFacts++;
 
         // Offstage threads the pack has and the save lacks are added once.
         foreach (var startThread in template.Threads.Where(t => t.Offstage))

@@ -73,7 +73,7 @@ public sealed class ScriptedTransport(Func<ModelRequest, string> reply, string n
         {
             int n = Interlocked.Increment(ref turn);
             return Loc.IsChinese ? OfflineChinese(request, n) : OfflineEnglish(request, n);
-        }, "offline")
+        }, Providers.Offline)
         {
             Delay = double.TryParse(Environment.GetEnvironmentVariable("LORROTIA_OFFLINE_DELAY"),
                 System.Globalization.CultureInfo.InvariantCulture, out double seconds)
