@@ -181,17 +181,17 @@ public sealed class AppUpdater
         var exe = Godot.OS.GetExecutablePath();
         if (string.IsNullOrWhiteSpace(exe)) return null;
 
-        var dir2 = new DirectoryInfo(exe).Parent; // .../MacOS
-        while (dir2 != null)
+        var dir = new DirectoryInfo(exe).Parent; // .../MacOS
+        while (dir != null)
         {
-            if (dir2.Name.EndsWith(".app", StringComparison.OrdinalIgnoreCase) &&
-                !dir2.Name.Equals("Godot_mono.app", StringComparison.OrdinalIgnoreCase) &&
-                !dir2.Name.Equals("Godot.app",      StringComparison.OrdinalIgnoreCase) &&
-                File.Exists(Path.Combine(dir2.FullName, "Contents", "Info.plist")))
+            if (dir.Name.EndsWith(".app", StringComparison.OrdinalIgnoreCase) &&
+                !dir.Name.Equals("Godot_mono.app", StringComparison.OrdinalIgnoreCase) &&
+                !dir.Name.Equals("Godot.app",      StringComparison.OrdinalIgnoreCase) &&
+                File.Exists(Path.Combine(dir.FullName, "Contents", "Info.plist")))
             {
-                return dir2.FullName;
+                return dir.FullName;
             }
-            dir2 = dir2.Parent;
+            dir = dir.Parent;
         }
         return null;
     }

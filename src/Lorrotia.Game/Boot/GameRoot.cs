@@ -199,8 +199,7 @@ public partial class GameRoot : Node
         Loc.Current = PlayerSettings.Current.EffectiveLanguage;
         SavePath = ResolveSavePath();
         Brain = PlayerSettings.Current.ToBrain();
-        SaveUpgradeReport upgrade = default;
-        var (state, pack) = SaveSlot.LoadOrStart(fresh ? null : SavePath, Content, packId ?? Brain.World, out upgrade);
+        var (state, pack) = SaveSlot.LoadOrStart(fresh ? null : SavePath, Content, packId ?? Brain.World, out var upgrade);
 
         if (Session is not null) // hot-swap away from the previous session
         {

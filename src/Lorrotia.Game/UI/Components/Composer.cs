@@ -24,7 +24,7 @@ public partial class Composer : PanelContainer
     public Composer()
     {
         ThemeTypeVariation = "Composer";
-        CustomMinimumSize = new Vector2(0, 80);
+        CustomMinimumSize = new Vector2(0, Tokens.ComposerHeight);
         MouseFilter = MouseFilterEnum.Stop;
 
         _input = new ComposerInput { PlaceholderText = UiStrings.DefaultPrompt };
@@ -39,8 +39,8 @@ public partial class Composer : PanelContainer
             FocusMode = FocusModeEnum.None,
             SizeFlagsVertical = SizeFlags.ShrinkCenter,
         };
-        var normal = ThemeFactory.Flat(Tokens.SubmitBg, 14, Tokens.SubmitBorder);
-        var hover = ThemeFactory.Flat(Tokens.ActiveBg, 14, Tokens.GoldDim);
+        var normal = ThemeFactory.Flat(Tokens.SubmitBg, Tokens.RadiusButton, Tokens.SubmitBorder);
+        var hover = ThemeFactory.Flat(Tokens.ActiveBg, Tokens.RadiusButton, Tokens.GoldDim);
         _send.AddThemeStyleboxOverride("normal", normal);
         _send.AddThemeStyleboxOverride("hover", hover);
         _send.AddThemeStyleboxOverride("pressed", hover);

@@ -18,7 +18,7 @@ public partial class IconButton : Button
 
     public IconButton() : this("spark", "") { }
 
-    public IconButton(string icon, string label, int iconSize = 38)
+    public IconButton(string icon, string label, int iconSize = Tokens.NavIconSize)
     {
         TooltipText = label;
         Flat = true;
@@ -29,7 +29,7 @@ public partial class IconButton : Button
             AddThemeStyleboxOverride(state, new StyleBoxEmpty());
         AddThemeStyleboxOverride("focus", ThemeFactory.FocusRing(10));
 
-        _icon = new Icon(icon, iconSize, Tokens.Gold, 0.76f);
+        _icon = new Icon(icon, iconSize, Tokens.Gold, Tokens.IconRest);
         AddChild(Ui.Centered(_icon));
 
         MouseEntered += () => { _hovered = true; Refresh(); };
@@ -72,15 +72,15 @@ public partial class IconButton : Button
         }
         if (!_active) return;
         float y = Size.Y - 1, x0 = 6, x1 = Size.X - 6, mid = Size.X / 2;
-        Color gold = Tokens.GoldGlow, aFull = gold with { A = 0 };
+        Color gold = Tokens.GoldGlow, clear = gold with { A = 0 };
         DrawPolygon(new[] { new Vector2(x0, y - 6), new Vector2(mid, y - 6), new Vector2(mid, y + 1), new Vector2(x0, y + 1) },
-            new[] { aFull, aFull, gold with { A = 0.10f }, aFull });
+            new[] { clear, clear, gold with { A = 0.10f }, clear });
         DrawPolygon(new[] { new Vector2(mid, y - 6), new Vector2(x1, y - 6), new Vector2(x1, y + 1), new Vector2(mid, y + 1) },
-            new[] { aFull, aFull, aFull, gold with { A = 0.10f } });
+            new[] { clear, clear, clear, gold with { A = 0.10f } });
         DrawPolygon(new[] { new Vector2(x0, y), new Vector2(mid, y), new Vector2(mid, y + 1), new Vector2(x0, y + 1) },
-            new[] { aFull, gold, gold, aFull });
+            new[] { clear, gold, gold, clear });
         DrawPolygon(new[] { new Vector2(mid, y), new Vector2(x1, y), new Vector2(x1, y + 1), new Vector2(mid, y + 1) },
-            new[] { gold, aFull, aFull, gold });
+            new[] { gold, clear, clear, gold });
         // A small gold diamond mark at the centre bottom.
         var p = new Vector2(mid, y);
         DrawColoredPolygon(new[] { p + new Vector2(0, -3.5f), p + new Vector2(3.5f, 0), p + new Vector2(0, 3.5f), p + new Vector2(-3.5f, 0) },

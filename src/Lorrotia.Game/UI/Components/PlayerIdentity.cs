@@ -16,7 +16,7 @@ public partial class PlayerIdentity : HBoxContainer
         AddThemeConstantOverride("separation", 20);
         MouseFilter = MouseFilterEnum.Ignore;
 
-        AddChild(new Icon("profile-medallion", 80, Tokens.Gold, 0.76f));
+        AddChild(new Icon("profile-medallion", Tokens.MedallionSize, Tokens.Gold, Tokens.IconRest));
 
         _name = Ui.Text("", Lorrotia.Game.UI.Theme.TextStyle.Name);
         _subtitle = Ui.Text("", Lorrotia.Game.UI.Theme.TextStyle.Subtitle);

@@ -47,7 +47,7 @@ public partial class SceneArt : Control
             _tween = CreateTween();
             _tween.TweenProperty(this, "modulate:a", 0.0f, 0.7f);
             _tween.TweenCallback(Callable.From(() => _picture.Texture = texture));
-            _tween.TweenProperty(this, "modulate:a", 1.0f, 1.4f)
+            _tween.TweenProperty(this, "modulate:a", 1.0f, Tokens.ArtFade)
                 .SetTrans(Tween.TransitionType.Sine);
         }
         else
@@ -61,7 +61,7 @@ public partial class SceneArt : Control
     {
         if (Motion.Reduced) { Modulate = new Color(1, 1, 1, to); return; }
         _tween = CreateTween();
-        _tween.TweenProperty(this, "modulate:a", to, 1.4f)
+        _tween.TweenProperty(this, "modulate:a", to, Tokens.ArtFade)
             .SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.InOut);
     }
 }

@@ -125,7 +125,7 @@ public partial class SketchMap : Control
         if (node.Visited)
         {
             DrawArc(p, 6.5f, 0f, Mathf.Tau, 20,
-                new Color(Tokens.IvoryMuted, Tokens.IvoryMuted.A) with { A = 0.85f }, 1.3f, true);
+                Tokens.IvoryMuted with { A = 0.85f }, 1.3f, true);
             DrawCircle(p, 2.2f, Tokens.Gold);
             return;
         }
@@ -136,14 +136,14 @@ public partial class SketchMap : Control
             float angle = i * Mathf.Tau / ticks;
             float half = angle + Mathf.Pi / ticks;
             DrawArc(p, 6f, angle, half, 5,
-                new Color(Tokens.GoldDim, Tokens.GoldDim.A) with { A = 0.75f }, 1.2f, true);
+                Tokens.GoldDim with { A = 0.75f }, 1.2f, true);
         }
     }
 
     /// <summary>Угаони маркери оквира — кратке златне линије у сваком углу.</summary>
     private void DrawCornerTicks()
     {
-        var tick = new Color(Tokens.GoldDim, Tokens.GoldDim.A) with { A = 0.5f };
+        var tick = Tokens.GoldDim with { A = 0.5f };
         const float len = 14f, inset = 10f;
         float w = Size.X, h = Size.Y;
         DrawLine(new Vector2(inset, inset), new Vector2(inset + len, inset), tick, 1f);
@@ -160,16 +160,16 @@ public partial class SketchMap : Control
     private void DrawCompassMark()
     {
         var c = new Vector2(Size.X - 30f, 30f);
-        var ivory = new Color(Tokens.GoldDim, Tokens.GoldDim.A) with { A = 0.45f };
-        DrawLine(c + new Vector2(-9f, 0f), c + new Vector2(9f, 0f), ivory, 1f, true);
-        DrawLine(c + new Vector2(0f, -11f), c + new Vector2(0f, 11f), ivory, 1f, true);
+        var mark = Tokens.GoldDim with { A = 0.45f };
+        DrawLine(c + new Vector2(-9f, 0f), c + new Vector2(9f, 0f), mark, 1f, true);
+        DrawLine(c + new Vector2(0f, -11f), c + new Vector2(0f, 11f), mark, 1f, true);
         DrawColoredPolygon(new[]
         {
             c + new Vector2(0f, -3f),      // N
             c + new Vector2(2.5f, 0f),     // E
             c + new Vector2(0f, 3f),       // S
             c + new Vector2(-2.5f, 0f),    // W
-        }, ivory);
+        }, mark);
     }
 
     /// <summary>Пројектује позиције графа на платно: центрирано и скалирано да стане

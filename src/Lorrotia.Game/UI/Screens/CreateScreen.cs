@@ -24,17 +24,17 @@ public partial class CreateScreen : PageScreen
     public CreateScreen()
     {
         _idea.TextSubmitted += _ => TryIdea();
-        var try_ = Ui.Button(UiStrings.TryItBtn, "Outline", TryIdea);
-        TopBar.AddChild(Ui.Row(12, _idea, try_));
+        var tryButton = Ui.Button(UiStrings.TryItBtn, "Outline", TryIdea);
+        TopBar.AddChild(Ui.Row(12, _idea, tryButton));
     }
 
     protected override void Fill(GameView view)
     {
         var carrying = view.Inventory.Items;
-        var inventory = Loc.IsChinese ? "、" : ", ";
+        var separator = Loc.IsChinese ? "、" : ", ";
         SetCaption(carrying.Count == 0
             ? UiStrings.CreateEmptyCaption
-            : UiStrings.CreateCaptionWithItems(string.Join(inventory, carrying.Select(i => i.Name))));
+            : UiStrings.CreateCaptionWithItems(string.Join(separator, carrying.Select(i => i.Name))));
 
         var recipes = view.Notes.Where(n => n.Category is NoteCategory.Recipe).ToList();
         if (recipes.Count == 0)
@@ -55,9 +55,9 @@ public partial class CreateScreen : PageScreen
                     (HasIngredient(carrying, ingredient) ? have : missing).Add(ingredient);
                 var parts = new List<string>(2);
                 if (have.Count > 0)
-                    parts.Add(UiStrings.HaveIngredients(string.Join(inventory, have)));
+                    parts.Add(UiStrings.HaveIngredients(string.Join(separator, have)));
                 if (missing.Count > 0)
-                    parts.Add(UiStrings.MissingIngredients(string.Join(inventory, missing)));
+                    parts.Add(UiStrings.MissingIngredients(string.Join(separator, missing)));
                 if (parts.Count > 0)
                     entry.With(Ui.Text(string.Join(" · ", parts), TextStyle.ReadingMuted, small: true));
             }

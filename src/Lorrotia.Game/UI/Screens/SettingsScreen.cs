@@ -75,7 +75,7 @@ public partial class SettingsScreen : PageScreen
                         GameScreen.Root.NewStory(id);
                         AppShell.Instance.Open("story");
                     }));
-            action.SizeFlagsHorizontal = 0;
+            action.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
             TopBar.AddChild(new EntryRow(name,
                 pack.Manifest.Summary,
                 current ? UiStrings.ThisStoryTag : "",
@@ -100,7 +100,7 @@ public partial class SettingsScreen : PageScreen
                     AppShell.Instance.Open("story");
                 });
         });
-        customStart.SizeFlagsHorizontal = 0;
+        customStart.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         var customControls = Ui.Column(10, customPrompt, customStart);
         TopBar.AddChild(new EntryRow(UiStrings.CustomOpeningTitle,
             UiStrings.CustomOpeningDesc,
@@ -125,7 +125,7 @@ public partial class SettingsScreen : PageScreen
                     GameScreen.Root.CheckForUpdates();
                 }
             });
-            _updateAction.SizeFlagsHorizontal = 0;
+            _updateAction.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
             TopBar.AddChild(Ui.Column(10, _updateStatus, _updateAction));
             GameScreen.Root.Updater.Changed += RefreshUpdateRow;
             RefreshUpdateRow();
@@ -169,9 +169,9 @@ public partial class SettingsScreen : PageScreen
         var timed = last != null && last.IntentTime.Ticks > 0;
         _now.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _now.Text = UiStrings.SettingsStatusNow(GameScreen.Root.Session.BrainName, GameScreen.Root.Session.HelperName,
-            timed ? last!.TotalTime.TotalSeconds : (double?)null,
-            timed ? last!.IntentTime.TotalSeconds : (double?)null,
-            timed ? last!.NarrateTime.TotalSeconds : (double?)null, last?.Error);
+            timed ? last!.TotalTime.TotalSeconds : null,
+            timed ? last!.IntentTime.TotalSeconds : null,
+            timed ? last!.NarrateTime.TotalSeconds : null, last?.Error);
 
         var background = view.Background;
         if (background.Working)

@@ -42,7 +42,7 @@ public partial class StoryScreen : GameScreen
         _quill.Visible = false;
         _column = Ui.Column(0, _book, _live, _quill, Ui.Space(36));
         _column.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
-        var center = Ui.Margin(_column, 92, 64);
+        var center = Ui.Margin(_column, Tokens.PageGutter, Tokens.StoryTop);
         center.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         _scroll.AddChild(center);
         _scroll.SetAnchorsPreset(LayoutPreset.FullRect);
@@ -54,9 +54,9 @@ public partial class StoryScreen : GameScreen
 
         Composer = new Composer();
         Composer.SetAnchorsPreset(LayoutPreset.BottomWide);
-        Composer.OffsetLeft = 48;
-        Composer.OffsetRight = -48;
-        Composer.OffsetBottom = -34;
+        Composer.OffsetLeft = Tokens.ComposerMarginX;
+        Composer.OffsetRight = -Tokens.ComposerMarginX;
+        Composer.OffsetBottom = -Tokens.ComposerBottom;
         Composer.OffsetTop = -114;
         Composer.GrowVertical = GrowDirection.Begin;
         Composer.Submitted += OnSubmitted;
@@ -267,7 +267,7 @@ public partial class StoryScreen : GameScreen
     /// them in one after another instead.
     static void Reveal(Control row, int index)
     {
-        var delay = index * 0.14f;
+        var delay = index * Tokens.Stagger;
         var first = row.GetChild(0);
         var content = first as VBoxContainer
             ?? (first is PanelContainer panel && panel.GetChildCount() > 0 ? panel.GetChild(0) as VBoxContainer : null);
@@ -277,11 +277,11 @@ public partial class StoryScreen : GameScreen
             row.Modulate = Colors.White;
             var step = 0;
             foreach (var part in content.GetChildren().OfType<CanvasItem>())
-                Motion.FadeIn(part, 0.65f, delay + 0.308f * step++);
+                Motion.FadeIn(part, Tokens.Reveal, delay + 0.308f * step++);
             return;
         }
 
-        Motion.FadeIn(row, 0.65f, delay);
+        Motion.FadeIn(row, Tokens.Reveal, delay);
     }
 
     /// The anchored line keeps its position on screen once the layout has
@@ -300,7 +300,7 @@ public partial class StoryScreen : GameScreen
         // readable; the scene art takes part of the width at the right.
         const int measure = 1075, band = 720;
         var width = Size.X;
-        var column = Math.Clamp(Math.Min(width * 0.67f, measure) - 92, 520, 900);
+        var column = Math.Clamp(Math.Min(width * 0.67f, measure) - 92, 520, Tokens.ColumnMax);
         _column.CustomMinimumSize = new Vector2(column, 0);
         var art = Math.Min(width * 0.41f, band);
         var height = Math.Max(300, Size.Y - 140);

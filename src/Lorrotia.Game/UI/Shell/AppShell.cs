@@ -175,7 +175,7 @@ public partial class AppShell : Control
     {
         var bar = new PanelContainer
         {
-            CustomMinimumSize = new Vector2(0, 96),
+            CustomMinimumSize = new Vector2(0, Tokens.HeaderHeight),
             MouseFilter = MouseFilterEnum.Pass,
         };
         var barStyle = new StyleBoxFlat
@@ -184,7 +184,7 @@ public partial class AppShell : Control
             BorderColor = Tokens.HeaderRule,
         };
         barStyle.BorderWidthBottom = 1;
-        barStyle.ContentMarginLeft = 60;
+        barStyle.ContentMarginLeft = Tokens.HeaderPadX;
         barStyle.ContentMarginRight = 48;
         bar.AddThemeStyleboxOverride("panel", barStyle);
 

@@ -40,14 +40,14 @@ public static class DevShots
         if (args.TryGetValue("draft", out var draft) && shell.Host.Get("story") is StoryScreen liveStory)
             liveStory.Composer.Type(draft);
 
-        if (args.TryGetValue("tour", out var out_))
+        if (args.TryGetValue("tour", out var tourDir))
         {
-            Directory.CreateDirectory(out_);
-            await Capture(shell, "story", false, Path.Combine(out_, "01-story.png"));
-            await Capture(shell, "story", true, Path.Combine(out_, "02-story-top.png"));
+            Directory.CreateDirectory(tourDir);
+            await Capture(shell, "story", false, Path.Combine(tourDir, "01-story.png"));
+            await Capture(shell, "story", true, Path.Combine(tourDir, "02-story-top.png"));
             var n = 3;
             foreach (var entry in ScreenCatalog.All.Where(e => e.Id != "story"))
-                await Capture(shell, entry.Id, true, Path.Combine(out_, $"{n++:00}-{entry.Id}.png"));
+                await Capture(shell, entry.Id, true, Path.Combine(tourDir, $"{n++:00}-{entry.Id}.png"));
 
             // One real turn, captured at each stage. The composer is typed
             // and sent as the player would: via its own API.
@@ -58,15 +58,15 @@ public static class DevShots
                 await Wait(tree, 0.5);
                 story.Composer.Type(send);
                 await Wait(tree, 0.3);
-                await Snap(shell, Path.Combine(out_, $"{n++:00}-typed.png"));
+                await Snap(shell, Path.Combine(tourDir, $"{n++:00}-typed.png"));
                 story.Composer.Send();
                 await Wait(tree, 0.9);
-                await Snap(shell, Path.Combine(out_, $"{n++:00}-writing.png"));
+                await Snap(shell, Path.Combine(tourDir, $"{n++:00}-writing.png"));
                 while (Lorrotia.Game.Boot.GameRoot.Instance.View.Busy) await Wait(tree, 0.05);
                 await Wait(tree, 0.2);
-                await Snap(shell, Path.Combine(out_, $"{n++:00}-fading-in.png"));
+                await Snap(shell, Path.Combine(tourDir, $"{n++:00}-fading-in.png"));
                 await Wait(tree, 2.5);
-                await Snap(shell, Path.Combine(out_, $"{n++:00}-settled.png"));
+                await Snap(shell, Path.Combine(tourDir, $"{n++:00}-settled.png"));
             }
         }
         else

@@ -35,7 +35,7 @@ public abstract partial class PageScreen : GameScreen
         page.AddChild(TopBar);
         page.AddChild(Body);
         PageColumn = page;
-        var column = Ui.Margin(page, 92, 56, 92, 84);
+        var column = Ui.Margin(page, Tokens.PageGutter, 56, Tokens.PageGutter, 84);
         column.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         Scroll.AddChild(column);
 
@@ -80,7 +80,7 @@ public abstract partial class PageScreen : GameScreen
     }
 
     private void FitWidth() {
-        var width = Mathf.Min(1180f, Size.X - 184f);
+        var width = Mathf.Min(Tokens.PageMax, Size.X - 184f);
         PageColumn.CustomMinimumSize = new Vector2(Mathf.Max(0, width), 0);
         PageColumn.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
     }

@@ -35,7 +35,7 @@ public static class Fonts
         };
         var ff = GD.Load<FontFile>($"res://assets/fonts/{file}.ttf");
         var font = new FontVariation { BaseFont = ff, VariationOpentype = new Godot.Collections.Dictionary { { "wght", weight } } };
-        ((Font)font).Fallbacks = new Godot.Collections.Array<Font> { GetCjkFallback(weight) };
+        font.Fallbacks = new Godot.Collections.Array<Font> { GetCjkFallback(weight) };
         Cache[role] = font;
         return font;
     }
