@@ -95,4 +95,17 @@ public class StoryTests
         Assert.Contains("Salt\nRain.\nYou came ashore.", book);
         Assert.DoesNotContain(world.Journal.Entries[0].Text.Split("\n\n")[0], book);
     }
+
+    [Fact]
+    public void A_chapter_that_folds_every_drawn_line_leaves_no_gap_above_the_next_first_line()
+    {
+        using var game = new RunningGame();
+        var world = GameRoot.Instance.Session.World;
+        world.Chronicle.TryAdd(new Chapter { Title = "Salt", Synopsis = "You came ashore.", FirstSeq = 0, LastSeq = world.Journal.LastSeq });
+
+        game.Type("I wait");
+
+        var first = game.All<PlayerActionLine>(game.All<StoryScreen>().Single()).Single();
+        Assert.Equal(((Control)first.GetParent()).GlobalPosition.Y, first.GlobalPosition.Y); // the new first row, drawn while the folded rows were still freeing
+    }
 }

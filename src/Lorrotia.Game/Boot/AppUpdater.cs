@@ -92,8 +92,16 @@ public sealed class AppUpdater
             _stagedAppPath is null || AppBundlePath is null) return;
 
         _appliedOnExit = true; // before the await: the exit hook must not double-apply
-        if (!string.IsNullOrWhiteSpace(_root.SavePath))
-            await _root.Session.SaveAsync(_root.SavePath, ct);
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(_root.SavePath))
+                await _root.Session.SaveAsync(_root.SavePath, ct);
+        }
+        catch
+        {
+            _appliedOnExit = false; // not applied: a later quit still installs the staged update
+            throw;
+        }
         // Explicit confirm: swap now and reopen when done.
         _client.LaunchMacSwapHelper(Godot.OS.GetProcessId(), _stagedAppPath, AppBundlePath, relaunch: true);
         _root.GetTree().Quit(0);

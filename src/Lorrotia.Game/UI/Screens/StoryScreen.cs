@@ -169,7 +169,7 @@ public partial class StoryScreen : GameScreen
                 .Select(r => r.Value.Node).FirstOrDefault(n => n.GlobalPosition.Y >= _scroll.GlobalPosition.Y);
             y = anchor?.GlobalPosition.Y ?? 0;
         }
-        foreach (var seq in removed) { _rows[seq].Node.QueueFree(); _rows.Remove(seq); }
+        foreach (var seq in removed) { _live.RemoveChild(_rows[seq].Node); _rows[seq].Node.QueueFree(); _rows.Remove(seq); }
 
         EntryKind? previous = null;
         var revealed = 0;
