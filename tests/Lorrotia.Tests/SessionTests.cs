@@ -159,6 +159,28 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task A_second_switch_still_shows_its_translation_after_the_first_one_is_cancelled()
+    {
+        using var session = Open(TempSave(), BrainSettings.For(Providers.Offline));
+        session.World.Journal.Add(0, EntryKind.Player, "I walk down to the quay.");
+        ManualResetEventSlim[] replies = [new(), new()];
+        int calls = 0;
+        session.SetHelper(new ScriptedTransport(_ => { replies[Interlocked.Increment(ref calls) - 1].Wait(); return """{"items": {}}"""; }, "claude"));
+
+        var first = Task.Run(() => session.SetLanguageAsync(GameLanguage.SimplifiedChinese));
+        Assert.True(SpinWait.SpinUntil(() => calls == 1, 5000));
+        var second = Task.Run(() => session.SetLanguageAsync(GameLanguage.SimplifiedChinese)); // cancels the first
+        Assert.True(SpinWait.SpinUntil(() => calls == 2, 5000));
+        replies[0].Set();
+        await first;
+
+        Assert.Equal((true, "正在将故事与笔记译为简体中文"), (session.View.Background.Working, session.View.Background.Current));
+        replies[1].Set();
+        await second;
+        Assert.False(session.View.Background.Working);
+    }
+
+    [Fact]
     public void Restoring_the_oldest_backup_of_a_full_history_brings_it_back()
     {
         string save = TempSave();

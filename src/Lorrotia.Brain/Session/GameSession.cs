@@ -36,6 +36,7 @@ public sealed class GameSession : IDisposable
     private readonly object _translateLock = new();   // serializes SetLanguageAsync
     private CancellationTokenSource? _translateCts;   // cancels a prior in-flight translation
     private string? _translatingLabel;                // set while a batch translation is running
+    private CancellationTokenSource? _translatingRun; // the run that set the label, and so clears it
     private TurnEngine _engine;
     private GameView _view;
 
@@ -149,6 +150,7 @@ public sealed class GameSession : IDisposable
 
         // Real model translation, published as background work.
         _translatingLabel = Loc.Pick(target, "Translating story & notes", "正在将故事与笔记译为简体中文");
+        _translatingRun = linked;
         Swap(v => v with { Background = CurrentBackgroundView() });
         TranslationStatusChanged?.Invoke(target, true);
         var appliedAny = false;
@@ -174,7 +176,7 @@ public sealed class GameSession : IDisposable
         catch (Lorrotia.Brain.Transport.BrainException) { }
         finally
         {
-            _translatingLabel = null;
+            if (_translatingRun == linked) _translatingLabel = null; // a newer run's label stays
             Swap(v => v with { Background = CurrentBackgroundView() });
             // Only signal completion when this run wrote back at least one line.
             if (appliedAny) TranslationStatusChanged?.Invoke(target, false);
