@@ -21,6 +21,7 @@ public class PlacesTests
         var screen = AppShell.Instance.Host.Current!;
         var sketch = game.All<SketchMap>(screen).Single();
         Assert.True(sketch.IsVisibleInTree());
+        Assert.DoesNotContain("The Drowned Lantern", game.Shown(screen)); // an exit to a place not yet heard of keeps its name hidden
 
         game.Press(screen, UiStrings.HideSketch);
         Assert.False(sketch.IsVisibleInTree());

@@ -85,7 +85,8 @@ public static class ViewBuilder
                 var notes = NotesAbout(world, l.Id);
                 if (!x.Visited) return new PlaceCard(l.Id, l.Name, "", x.IsHere, false,
                     [], [], [], [], notes);
-                var exitNames = l.Exits.Select(id => world.Locations.GetValueOrDefault(id)?.Name ?? id).ToList();
+                var exitNames = l.Exits.Select(id => world.Known.Places.Contains(id) || world.Known.RumoredPlaces.Contains(id)
+                    ? world.Locations.GetValueOrDefault(id)?.Name ?? id : "??").ToList();
                 var exits = l.Exits.Select(id =>
                 {
                     bool seen = world.Known.Places.Contains(id), rumoured = seen || world.Known.RumoredPlaces.Contains(id);

@@ -51,7 +51,7 @@ public sealed class WorldMap
     {
         if (!InBounds(x, y))
         {
-            throw new ArgumentOutOfRangeException($"({x},{y}) is off the map.");
+            throw new ArgumentOutOfRangeException(null, $"({x},{y}) is off the map.");
         }
 
         return y * Width + x;
