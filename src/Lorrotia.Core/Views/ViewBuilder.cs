@@ -85,8 +85,6 @@ public static class ViewBuilder
                 var notes = NotesAbout(world, l.Id);
                 if (!x.Visited) return new PlaceCard(l.Id, l.Name, "", x.IsHere, false,
                     [], [], [], [], notes);
-                var exitNames = l.Exits.Select(id => world.Known.Places.Contains(id) || world.Known.RumoredPlaces.Contains(id)
-                    ? world.Locations.GetValueOrDefault(id)?.Name ?? id : "??").ToList();
                 var exits = l.Exits.Select(id =>
                 {
                     bool seen = world.Known.Places.Contains(id), rumoured = seen || world.Known.RumoredPlaces.Contains(id);
@@ -94,6 +92,7 @@ public static class ViewBuilder
                     string note = l.ExitNotes.GetValueOrDefault(id, "");
                     return new PlaceExitView(id, name, seen, rumoured, note);
                 }).ToList();
+                var exitNames = exits.Select(e => e.Name).ToList(); // a place not yet seen or heard of stays "??"
                 return new PlaceCard(l.Id, l.Name, l.Description, x.IsHere, true,
                     exitNames, exits, l.Features.ToList(), l.StateNotes.ToList(), notes);
             }).ToList();
